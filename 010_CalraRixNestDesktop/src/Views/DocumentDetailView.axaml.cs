@@ -1,0 +1,73 @@
+using Avalonia;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+using CalraRix.Nest.Desktop.Localization;
+
+namespace CalraRix.Nest.Desktop.Views;
+
+using Avalonia.Controls;
+
+/// <summary>
+/// Document detail view.
+/// </summary>
+public partial class DocumentDetailView : UserControl
+{
+    public DocumentDetailView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Builds the input used to add a new tag. Text and suggestions are bound
+    /// to the view model behind the "TagsItems" element.
+    /// </summary>
+    private AutoCompleteBox CreateNewTagBox()
+    {
+        var box = new AutoCompleteBox();
+        box.Classes.Add("taginput");
+        // Direct and Bubble strategies are both registered so the Loaded event is received when
+        // the box is first shown.
+        box.AddHandler(LoadedEvent, OnNewTagBoxLoaded, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        // ElementName resolves against "TagsItems", so the box reaches that element's view model
+        // even when its own DataContext differs.
+        box.Bind(AutoCompleteBox.TextProperty, new Binding("DataContext.NewTagText")
+        {
+            ElementName = "TagsItems",
+            Mode = BindingMode.TwoWay,
+        });
+        box.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("DataContext.TagSuggestions")
+        {
+            ElementName = "TagsItems",
+        });
+
+        // Contains matches the typed text anywhere in a tag, and MinimumPrefixLength of 1 shows
+        // suggestions from the first character.
+        box.FilterMode = AutoCompleteFilterMode.Contains;
+        box.MinimumPrefixLength = 1;
+
+        // ProvideValue is called with no service provider; the result may be a binding (bound so
+        // it follows translation changes) or a plain string, so both cases are handled.
+        var placeholder = new TExtension("detail.newTag.placeholder").ProvideValue(null!);
+        if (placeholder is BindingBase placeholderBinding)
+        {
+            box.Bind(AutoCompleteBox.PlaceholderTextProperty, placeholderBinding);
+        }
+        else
+        {
+            box.PlaceholderText = placeholder as string;
+        }
+
+        box.MinWidth = 160;
+        box.FontSize = 12;
+        box.BorderThickness = new Thickness(0);
+        box.Background = new ImmutableSolidColorBrush(Colors.Transparent);
+        box.VerticalAlignment = VerticalAlignment.Center;
+        return box;
+    }
+}
