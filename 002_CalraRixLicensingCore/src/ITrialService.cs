@@ -15,11 +15,3 @@ public interface ITrialService
     /// </summary>
     Task<TrialEvaluation> EvaluateAsync(CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// Outcome of a trial evaluation.
-/// </summary>
-public readonly record struct TrialEvaluation(
-    LicenseStatus Status,
-    TrialState Data,
-    System.DateTimeOffset? ExpiresUtc);

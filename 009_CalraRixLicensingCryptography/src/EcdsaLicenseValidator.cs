@@ -33,17 +33,16 @@ public sealed class EcdsaLicenseValidator : ILicenseValidator, IDisposable
                 out var signature,
                 out var decodeError))
         {
-            // Decode failures carry the None reason, so callers cannot tell them apart from other
-            // None failures by reason code alone.
+            // Decode failures carry the Malformed reason, the same as an incompletely decoded token.
             return LicenseValidationResult.Fail(
-                LicenseValidationFailureReason.None,
+                LicenseValidationFailureReason.Malformed,
                 decodeError ?? "Could not decode token.");
         }
 
         if (payload is null || payloadBytes is null || signature is null)
         {
             return LicenseValidationResult.Fail(
-                LicenseValidationFailureReason.None,
+                LicenseValidationFailureReason.Malformed,
                 "Token decoded incompletely.");
         }
 
@@ -90,7 +89,7 @@ public sealed class EcdsaLicenseValidator : ILicenseValidator, IDisposable
         if (!_policy.SupportedEditions.Contains(payload.Edition))
         {
             return LicenseValidationResult.Fail(
-                LicenseValidationFailureReason.UnknownEdition,
+                LicenseValidationFailureReason.UnsupportedEdition,
                 $"Edition '{payload.Edition}' is not recognized by this build.",
                 payload.LicenseId);
         }
@@ -100,7 +99,7 @@ public sealed class EcdsaLicenseValidator : ILicenseValidator, IDisposable
         if (string.IsNullOrWhiteSpace(payload.LicenseId) || string.IsNullOrWhiteSpace(payload.LicenseKind))
         {
             return LicenseValidationResult.Fail(
-                LicenseValidationFailureReason.MalformedPayload,
+                LicenseValidationFailureReason.MissingRequiredField,
                 "License is missing licenseId or licenseKind.");
         }
 
