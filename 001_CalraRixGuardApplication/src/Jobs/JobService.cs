@@ -191,7 +191,7 @@ public sealed class JobService
             CreatedUtc = result.CreatedUtc,
             Status = result.Status,
             Summary = result.Summary,
-            Verification = Protection.Core.Verification.VerificationOutcome.Unknown,
+            Verification = Protection.Core.Verification.VerificationOutcome.NotVerified,
         });
 
         var job = _catalog.GetJob(result.JobId);
@@ -298,7 +298,7 @@ public sealed class JobService
         {
             errors.Add(issue switch
             {
-                JobPathIssue.IdenticalRoots => "The archive location must be different from the source folder.",
+                JobPathIssue.SourceEqualsArchive => "The archive location must be different from the source folder.",
                 JobPathIssue.ArchiveInsideSource => "The archive location must not be inside the source folder.",
                 JobPathIssue.SourceInsideArchive => "The source folder must not be inside the archive location.",
                 _ => issue.ToString(),

@@ -116,15 +116,15 @@ public sealed class LicenseBannerPresenter
 
     private string ExpiredBannerText() => State.Status switch
     {
-        LicenseStatus.TimeRollbackDetected => _strings.Get("banner.expired.clock"),
-        LicenseStatus.Invalid => _strings.Get("banner.expired.invalid"),
+        LicenseStatus.TrialTimeInconsistent => _strings.Get("banner.expired.clock"),
+        LicenseStatus.InvalidLicensePresent => _strings.Get("banner.expired.invalid"),
         _ => _strings.Get("banner.expired.default"),
     };
 
     private string ExpiredChipText() => State.Status switch
     {
-        LicenseStatus.TimeRollbackDetected => _strings.Get("banner.chip.clock"),
-        LicenseStatus.Invalid => _strings.Get("banner.chip.invalid"),
+        LicenseStatus.TrialTimeInconsistent => _strings.Get("banner.chip.clock"),
+        LicenseStatus.InvalidLicensePresent => _strings.Get("banner.chip.invalid"),
         _ => _strings.Get("banner.chip.expired"),
     };
 }
