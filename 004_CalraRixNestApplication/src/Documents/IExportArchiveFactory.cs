@@ -40,3 +40,17 @@ public interface IImportArchiveFactory
     /// </summary>
     Task<IImportArchive> OpenAsync(string archiveFilePath, CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// Write side of a .nest archive. Entries land in a temporary file that CommitAsync moves to the
+/// target path; disposing without a commit leaves no archive behind.
+/// </summary>
+public interface IExportArchive : IAsyncDisposable
+{
+    /// <summary>
+    /// Copies <paramref name="content"/> into a new entry; the caller disposes the stream.
+    /// </summary>
+    Task AddFileAsync(string entryPath, Stream content, CancellationToken cancellationToken = default);
+    Task AddTextAsync(string entryPath, string content, CancellationToken cancellationToken = default);
+    Task CommitAsync(CancellationToken cancellationToken = default);
+}

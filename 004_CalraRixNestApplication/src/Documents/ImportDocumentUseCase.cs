@@ -131,7 +131,7 @@ public sealed class ImportDocumentUseCase
 
             var metadata = new DocumentMetadata(
                 Title: resolvedTitle,
-                DateOnly: null,
+                DocumentDate: null,
                 Language: null,
                 Source: null,
                 Category: DocumentCategoryInference.FromTitle(resolvedTitle),
@@ -186,7 +186,7 @@ public sealed class ImportDocumentUseCase
                         clamped.Text,
                         engineName: extraction.EngineName,
                         wasTruncated: clamped.WasTruncated,
-                        extractedAt: _clock.UtcNow,
+                        extractedAtUtc: _clock.UtcNow,
                         cancellationToken)
                     .ConfigureAwait(false);
             }
@@ -270,7 +270,7 @@ public sealed class ImportDocumentUseCase
 
         return kind switch
         {
-            FileKind.Jpg or FileKind.Png or FileKind.Tiff or FileKind.Heic => OcrStatus.Pending,
+            FileKind.Jpeg or FileKind.Png or FileKind.Tiff or FileKind.Heic => OcrStatus.Pending,
             _ => OcrStatus.UnsupportedPlatform,
         };
     }

@@ -74,10 +74,10 @@ public sealed class ReindexDocumentUseCase
             cancellationToken).ConfigureAwait(false);
 
         // Keep the search index in step with the newly extracted text so search finds
-        // it immediately. Only a Succeeded extraction carries text worth indexing.
+        // it immediately. Only a Complete extraction carries text worth indexing.
         DocumentRecord updated = document with { TextExtractionStatus = result.Status };
-        // Any status other than Succeeded sends null text to the index.
-        string? indexedText = result.Status == TextExtractionStatus.Succeeded ? clamped.Text : null;
+        // Any status other than Complete sends null text to the index.
+        string? indexedText = result.Status == TextExtractionStatus.Complete ? clamped.Text : null;
         // The repository is written first, so if indexing throws, the new extraction result is
         // already stored.
         await _searchIndex.IndexAsync(updated, indexedText, cancellationToken).ConfigureAwait(false);

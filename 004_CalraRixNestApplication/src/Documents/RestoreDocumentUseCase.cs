@@ -110,7 +110,7 @@ public sealed class RestoreDocumentUseCase
             return text.Text;
         }
 
-        if (document.TextExtractionStatus == TextExtractionStatus.Extracted)
+        if (document.TextExtractionStatus == TextExtractionStatus.Complete)
         {
             await _repository.UpdateExtractionResultAsync(
                 document.Id, document.TextExtractionStatus, text.Text, text.EngineName,

@@ -5,6 +5,7 @@
 // platform concerns live behind those interfaces.
 // ─────────────────────────────────────────────────────────────────────────────
 using System.Threading.Tasks;
+using CalraRix.Licensing.Core;
 
 namespace CalraRix.Nest.Application.Licensing {
 

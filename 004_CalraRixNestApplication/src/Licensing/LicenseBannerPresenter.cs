@@ -1,6 +1,5 @@
 using CalraRix.Licensing.Core;
 using CalraRix.Nest.Application.Localization;
-using CalraRix.Nest.Application.Time;
 
 namespace CalraRix.Nest.Application.Licensing;
 
@@ -71,8 +70,8 @@ public sealed class LicenseBannerPresenter
     public bool IsTrialActive => State.IsTrialActive;
 
     public bool IsTrialExpired =>
-        State.Status is LicenseStatus.TrialExpired or LicenseStatus.ClockTampered
-            or LicenseStatus.InvalidSignature;
+        State.Status is LicenseStatus.TrialExpired or LicenseStatus.TrialTimeInconsistent
+            or LicenseStatus.InvalidLicensePresent;
 
     /// <summary>Prominent banner during active trial — only visible if not yet dismissed.</summary>
     public bool ShowTrialBanner => IsTrialActive && !_dismissed;
@@ -122,8 +121,8 @@ public sealed class LicenseBannerPresenter
     public string ExpiredBannerText =>
         State.Status switch
         {
-            LicenseStatus.ClockTampered => _strings.Get("license.expired.clock"),
-            LicenseStatus.InvalidSignature => _strings.Get("license.expired.invalid"),
+            LicenseStatus.TrialTimeInconsistent => _strings.Get("license.expired.clock"),
+            LicenseStatus.InvalidLicensePresent => _strings.Get("license.expired.invalid"),
             _ => _strings.Get("license.expired.ended"),
         };
 
