@@ -22,7 +22,7 @@ public sealed class LocalScanFileSystem : IScanFileSystem
         }
         catch (UnauthorizedAccessException exception)
         {
-            return new DirectoryListing { Issue = ScanIssue.PermissionDenied, IssueDetail = exception.Message };
+            return new DirectoryListing { Issue = ScanIssue.AccessDenied, IssueDetail = exception.Message };
         }
         catch (PathTooLongException exception)
         {
@@ -30,11 +30,11 @@ public sealed class LocalScanFileSystem : IScanFileSystem
         }
         catch (DirectoryNotFoundException exception)
         {
-            return new DirectoryListing { Issue = ScanIssue.Inaccessible, IssueDetail = exception.Message };
+            return new DirectoryListing { Issue = ScanIssue.ReadError, IssueDetail = exception.Message };
         }
         catch (IOException exception)
         {
-            return new DirectoryListing { Issue = ScanIssue.Inaccessible, IssueDetail = exception.Message };
+            return new DirectoryListing { Issue = ScanIssue.ReadError, IssueDetail = exception.Message };
         }
 
         var entries = new List<FileSystemEntry>(infos.Length);
@@ -65,7 +65,7 @@ public sealed class LocalScanFileSystem : IScanFileSystem
                     FullPath = info.FullName,
                     Name = info.Name,
                     IsDirectory = false,
-                    Issue = ScanIssue.Inaccessible,
+                    Issue = ScanIssue.ReadError,
                     IssueDetail = exception.Message,
                 });
             }

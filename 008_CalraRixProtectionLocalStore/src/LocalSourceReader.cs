@@ -43,17 +43,17 @@ public sealed class LocalSourceReader : ISourceReader
         }
         catch (FileNotFoundException ex)
         {
-            return new SourceOpenResult(null, ScanIssue.DisappearedDuringScan, ex.Message);
+            return new SourceOpenResult(null, ScanIssue.ReadError, ex.Message);
         }
         catch (DirectoryNotFoundException ex)
         {
-            return new SourceOpenResult(null, ScanIssue.DisappearedDuringScan, ex.Message);
+            return new SourceOpenResult(null, ScanIssue.ReadError, ex.Message);
         }
         catch (IOException ex)
         {
             // A sharing violation (share-read/delete could not be granted by Windows) or the file
             // vanishing between enumeration and open both surface as IOException.
-            return new SourceOpenResult(null, ScanIssue.DisappearedDuringScan, ex.Message);
+            return new SourceOpenResult(null, ScanIssue.ReadError, ex.Message);
         }
     }
 }

@@ -1,5 +1,3 @@
-using CalraRix.Protection.Indexing;
-
 namespace CalraRix.Protection.Core.Snapshots;
 
 /// <summary>

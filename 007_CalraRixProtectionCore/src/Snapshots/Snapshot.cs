@@ -77,10 +77,10 @@ public sealed record Snapshot
 
     /// <summary>
     /// The immutable verification outcome ADR-007 keeps beside the catalog
-    /// row's mutable status (ADR-015 §2). <see cref="VerificationOutcome.NotRun"/>
+    /// row's mutable status (ADR-015 §2). <see cref="VerificationOutcome.NotVerified"/>
     /// until a verifier has run for this snapshot.
     /// </summary>
-    public VerificationOutcome Verification { get; init; } = VerificationOutcome.NotRun;
+    public VerificationOutcome Verification { get; init; } = VerificationOutcome.NotVerified;
 
     /// <summary>
     /// The manifest format version of the snapshot's persisted payload —

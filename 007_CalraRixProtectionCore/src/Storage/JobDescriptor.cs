@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CalraRix.Protection.Core.Jobs;
-using CalraRix.Protection.Core.Safety;
 
 namespace CalraRix.Protection.Core.Storage;
 

@@ -85,7 +85,7 @@ public sealed class SnapshotVerifier
 
         foreach (var item in manifest.Items)
         {
-            if (item.Type is not ManifestItemType.File
+            if (item.Type is not ItemType.File
                 || item.State == ItemChangeState.Deleted
                 || item.Hash is null)
             {
@@ -133,9 +133,9 @@ public sealed class SnapshotVerifier
             });
         }
 
-        // A manifest with no verifiable files is Verified as long as its hash matches.
+        // A manifest with no verifiable files is Passed as long as its hash matches.
         var outcome = manifestHashMatches && missing == 0 && mismatch == 0 && unreadable == 0
-            ? VerificationOutcome.Verified
+            ? VerificationOutcome.Passed
             : VerificationOutcome.Failed;
 
         return Result(snapshotId, checkedUtc, level, outcome, checkedItems, missing, mismatch, unreadable, details);
@@ -154,7 +154,7 @@ public sealed class SnapshotVerifier
         var count = 0;
         foreach (var item in manifest.Items)
         {
-            if (item.Type is ManifestItemType.File
+            if (item.Type is ItemType.File
                 && item.State != ItemChangeState.Deleted
                 && item.Hash is not null)
             {

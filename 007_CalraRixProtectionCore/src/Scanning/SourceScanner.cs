@@ -1,0 +1,128 @@
+using System.IO.Enumeration;
+using CalraRix.Protection.Core.FileSystem;
+using CalraRix.Protection.Core.Jobs;
+using CalraRix.Protection.Core.Snapshots;
+
+namespace CalraRix.Protection.Core.Scanning;
+
+/// <summary>
+/// Walks a source root through <see cref="IScanFileSystem"/> and lists every file and directory
+/// as a forward-slash relative path. Excluded items are left out, reparse points are never
+/// followed, and a directory that cannot be listed is reported instead of failing the scan.
+/// </summary>
+public sealed class SourceScanner
+{
+    private readonly IScanFileSystem _fileSystem;
+
+    public SourceScanner(IScanFileSystem fileSystem)
+    {
+        _fileSystem = fileSystem ?? throw new ArgumentNullException(nameof(fileSystem));
+    }
+
+    public SourceScanResult Scan(
+        string sourceRootPath,
+        IReadOnlyList<ExclusionRule> exclusions,
+        IProgress<SnapshotProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        var items = new List<ScannedItem>();
+        var warnings = new List<ProtectionWarning>();
+        var unreadable = new List<string>();
+        var patterns = exclusions.Select(e => e.Pattern.Replace('\\', '/').Trim('/')).Where(p => p.Length > 0).ToList();
+
+        // Depth-first with an explicit stack; each entry is (full path, relative path).
+        var pending = new Stack<(string FullPath, string RelativePath)>();
+        pending.Push((sourceRootPath, string.Empty));
+        while (pending.Count > 0)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var (directoryPath, directoryRelative) = pending.Pop();
+            var listing = _fileSystem.List(directoryPath);
+            if (listing.Issue is not null)
+            {
+                // Everything below stays unknown, so the change detector carries it forward.
+                unreadable.Add(directoryRelative);
+                warnings.Add(Warning(directoryRelative, listing.Issue, listing.IssueDetail ?? "Folder could not be read."));
+                continue;
+            }
+
+            foreach (var entry in listing.Entries.OrderBy(e => e.Name, StringComparer.Ordinal))
+            {
+                var relative = directoryRelative.Length == 0 ? entry.Name : directoryRelative + "/" + entry.Name;
+                if (IsExcluded(patterns, entry.Name, relative))
+                {
+                    continue;
+                }
+
+                if (entry.Issue is not null)
+                {
+                    unreadable.Add(relative);
+                    warnings.Add(Warning(relative, entry.Issue, entry.IssueDetail ?? "Item could not be read."));
+                    continue;
+                }
+
+                if (entry.IsReparsePoint)
+                {
+                    warnings.Add(Warning(relative, ScanIssue.ReparseSkipped, "Links and junctions are not followed; skipped."));
+                    continue;
+                }
+
+                items.Add(new ScannedItem
+                {
+                    RelativePath = relative,
+                    Type = entry.IsDirectory ? ItemType.Directory : ItemType.File,
+                    Size = entry.IsDirectory ? 0 : entry.Size,
+                    LastWriteUtc = entry.LastWriteUtc,
+                    Attributes = entry.Attributes
+                });
+
+                if (entry.IsDirectory)
+                {
+                    pending.Push((entry.FullPath, relative));
+                }
+            }
+
+            progress?.Report(new SnapshotProgress
+            {
+                Phase = ProtectionPhase.Scanning,
+                FilesProcessed = items.Count,
+                CurrentPath = directoryRelative
+            });
+        }
+
+        return new SourceScanResult
+        {
+            Items = items,
+            Warnings = warnings,
+            UnreadableDirectories = unreadable,
+            IsComplete = unreadable.Count == 0
+        };
+    }
+
+    private static bool IsExcluded(List<string> patterns, string name, string relativePath)
+    {
+        foreach (var pattern in patterns)
+        {
+            var candidate = pattern.Contains('/') ? relativePath : name;
+            if (FileSystemName.MatchesSimpleExpression(pattern, candidate, ignoreCase: true))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    private static ProtectionWarning Warning(string path, ScanIssue? issue, string message) => new()
+    {
+        Path = path,
+        Code = issue switch
+        {
+            ScanIssue.AccessDenied => "access-denied",
+            ScanIssue.PathTooLong => "path-too-long",
+            ScanIssue.ReparseSkipped => "reparse-skipped",
+            _ => "read-error"
+        },
+        Message = message
+    };
+}
