@@ -28,7 +28,7 @@ internal static class DocumentSortSql
         var pinnedPrefix = pinnedFirst ? "d.pinned DESC, " : string.Empty;
         return sort switch
         {
-            DocumentSortField.DateAdded =>
+            DocumentSortField.DateImported =>
                 $"ORDER BY {groupPrefix}{pinnedPrefix}d.imported_at_utc {direction}, d.id DESC",
             DocumentSortField.DocumentDate =>
                 // Order by a NULL flag first so undated rows always sort last.

@@ -46,7 +46,7 @@ public sealed class DocxTextExtractor : ITextExtractor
         {
             var text = await DocxTextReader.ReadAsync(content, cancellationToken).ConfigureAwait(false);
             return new TextExtractionResult(
-                string.IsNullOrEmpty(text) ? TextExtractionStatus.NoText : TextExtractionStatus.Ok,
+                string.IsNullOrEmpty(text) ? TextExtractionStatus.NoText : TextExtractionStatus.Complete,
                 text,
                 EngineName);
         }

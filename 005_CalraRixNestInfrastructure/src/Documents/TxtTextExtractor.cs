@@ -25,7 +25,7 @@ public sealed class TxtTextExtractor : ITextExtractor
 
         // Any other MIME type is left untouched, so a dispatcher can try other extractors.
         if (!string.Equals(mimeType, TextMimeType, StringComparison.OrdinalIgnoreCase))
-            return new TextExtractionResult(TextExtractionStatus.NotAttempted, string.Empty, EngineName, ErrorMessage: null);
+            return new TextExtractionResult(TextExtractionStatus.Deferred, string.Empty, EngineName);
 
         try
         {
@@ -43,10 +43,9 @@ public sealed class TxtTextExtractor : ITextExtractor
 
             var cleaned = sb.ToString().Trim();
             return new TextExtractionResult(
-                string.IsNullOrEmpty(cleaned) ? TextExtractionStatus.NoTextFound : TextExtractionStatus.Extracted,
+                string.IsNullOrEmpty(cleaned) ? TextExtractionStatus.NoText : TextExtractionStatus.Complete,
                 cleaned,
-                EngineName,
-                ErrorMessage: null);
+                EngineName);
         }
         catch (OperationCanceledException)
         {
@@ -55,7 +54,7 @@ public sealed class TxtTextExtractor : ITextExtractor
         catch
         {
             // The error detail is dropped on purpose; callers see only the Failed status.
-            return new TextExtractionResult(TextExtractionStatus.Failed, string.Empty, EngineName, ErrorMessage: null);
+            return new TextExtractionResult(TextExtractionStatus.Failed, string.Empty, EngineName);
         }
     }
 }
