@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -7,10 +8,12 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
 using CalraRix.Nest.Desktop.Localization;
+using CalraRix.Nest.Desktop.ViewModels;
 
 namespace CalraRix.Nest.Desktop.Views;
 
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 
 /// <summary>
 /// Document detail view.
@@ -34,16 +37,16 @@ public partial class DocumentDetailView : UserControl
         // the box is first shown.
         box.AddHandler(LoadedEvent, OnNewTagBoxLoaded, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        // ElementName resolves against "TagsItems", so the box reaches that element's view model
-        // even when its own DataContext differs.
+        // The bindings start at "TagsItems", so the box reaches that element's view model even when
+        // its own DataContext differs.
         box.Bind(AutoCompleteBox.TextProperty, new Binding("DataContext.NewTagText")
         {
-            ElementName = "TagsItems",
+            Source = TagsItems,
             Mode = BindingMode.TwoWay,
         });
         box.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("DataContext.TagSuggestions")
         {
-            ElementName = "TagsItems",
+            Source = TagsItems,
         });
 
         // Contains matches the typed text anywhere in a tag, and MinimumPrefixLength of 1 shows
@@ -69,5 +72,27 @@ public partial class DocumentDetailView : UserControl
         box.Background = new ImmutableSolidColorBrush(Colors.Transparent);
         box.VerticalAlignment = VerticalAlignment.Center;
         return box;
+    }
+
+    private void OnTagsItemsTemplateApplied(object? sender, TemplateAppliedEventArgs e)
+    {
+        e.NameScope.Get<ContentControl>("PART_NewTagHost").Content = CreateNewTagBox();
+    }
+
+    private void OnNewTagBoxLoaded(object? sender, RoutedEventArgs e)
+    {
+        // Enter adds the typed tag. Handled events are taken too, so a suggestion chosen with Enter
+        // is added once the box has copied it into its text.
+        var box = (AutoCompleteBox)sender!;
+        box.RemoveHandler(KeyDownEvent, OnNewTagBoxKeyDown);
+        box.AddHandler(KeyDownEvent, OnNewTagBoxKeyDown, RoutingStrategies.Bubble, handledEventsToo: true);
+    }
+
+    private void OnNewTagBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && TagsItems.DataContext is DocumentDetailViewModel viewModel)
+        {
+            viewModel.AddTag();
+        }
     }
 }
