@@ -181,10 +181,10 @@ public sealed class RetentionService
             return fallback;
         }
 
-        // Only file items whose state is not Unchanged and that carry a hash count as this
-        // snapshot's live hashes.
+        // Every file item that carries a hash counts as this snapshot's live hashes, Unchanged ones
+        // too, since they point at the objects an earlier snapshot stored.
         var liveHashes = manifest.Items
-            .Where(i => i.Type == ItemType.File && i.State != ItemChangeState.Unchanged && i.Hash is not null)
+            .Where(i => i.Type == ItemType.File && i.Hash is not null)
             .Select(i => i.Hash!)
             .ToList();
 
