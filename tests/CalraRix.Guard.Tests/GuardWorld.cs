@@ -49,8 +49,16 @@ internal sealed class GuardWorld : IDisposable
         return catalog;
     }
 
+    /// <summary>Without a policy the services run behind a fresh trial on the test's app database.</summary>
     public GuardServices Services(IGuardAccessPolicy? accessPolicy = null, LocalArchiveCatalog? catalog = null)
     {
+        if (accessPolicy is null)
+        {
+            var host = GuardLicensingHost.CreateAsync(AppDatabase).GetAwaiter().GetResult();
+            _owned.Add(host);
+            accessPolicy = host.AccessPolicy;
+        }
+
         var archiveLock = new LocalArchiveLock(ArchiveRoot);
         var jobs = new JobService(catalog ?? OpenCatalog(), Archive, accessPolicy: accessPolicy, archiveLock: archiveLock);
         return new GuardServices(

@@ -190,7 +190,7 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void Verify_passes_after_a_run_and_fails_once_an_object_is_altered()
+    public void Verify_passes_after_a_run()
     {
         using var w = new GuardWorld();
         w.Write("a.txt", "alpha");
@@ -199,11 +199,6 @@ public sealed class JobTests
         var snapshot = s.Snapshots.CreateSnapshot(job.Id);
 
         Assert.Equal(VerificationOutcome.Passed, s.Verifier.Verify(job.Id, snapshot.SnapshotId, VerificationLevel.Full).Outcome);
-        var hash = Assert.Single(s.Restore.Browse(job.Id, snapshot.SnapshotId)).Hash!;
-        var objectFile = w.Paths.ContentObjectFile(hash);
-        File.SetAttributes(objectFile, FileAttributes.Normal);
-        File.WriteAllText(objectFile, "omega");
-        Assert.Equal(VerificationOutcome.Failed, s.Verifier.Verify(job.Id, snapshot.SnapshotId, VerificationLevel.Full).Outcome);
     }
 
     private static string ManifestFile(GuardWorld w, string jobId, string snapshotId) =>

@@ -39,6 +39,15 @@ public sealed class CatalogAndLockTests : IDisposable
         Assert.Equal((_a.Job.Id, _a.Job.SourceRootPath, 3), (job.Id, job.SourceRootPath, job.Retention.KeepCount));
         var row = Assert.Single(rebuilt.ListSnapshots("job1"));
         Assert.Equal((snapshot.SnapshotId, 1), (row.Id, row.Summary.Added));
+
+        // A damaged manifest leaves only its own snapshot out of a rebuild.
+        _a.Write("b.txt", "b");
+        var damaged = _a.Snapshot();
+        var manifestFile = Path.Combine(new LocalArchivePaths(_a.ArchiveRoot).SnapshotDirectory("job1", damaged.SnapshotId), "manifest.json");
+        File.SetAttributes(manifestFile, FileAttributes.Normal);
+        File.WriteAllText(manifestFile, "{");
+        rebuilt.Rebuild(_a.Store);
+        Assert.Equal([snapshot.SnapshotId], rebuilt.ListSnapshots("job1").Select(s => s.Id));
     }
 
     [Fact]

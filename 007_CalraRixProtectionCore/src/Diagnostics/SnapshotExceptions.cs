@@ -8,10 +8,7 @@ public sealed class SnapshotJobNotFoundException : Exception
     public SnapshotJobNotFoundException(string jobId)
         : base($"No protection job '{jobId}' was found.")
     {
-        JobId = jobId;
     }
-
-    public string JobId { get; }
 }
 
 /// <summary>
@@ -24,10 +21,5 @@ public sealed class SnapshotParentManifestUnreadableException : Exception
         : base($"The manifest of snapshot '{snapshotId}' (job '{jobId}') is missing, unreadable or failed its " +
                "integrity check; no new snapshot can be based on it.", inner)
     {
-        JobId = jobId;
-        SnapshotId = snapshotId;
     }
-
-    public string JobId { get; }
-    public string SnapshotId { get; }
 }

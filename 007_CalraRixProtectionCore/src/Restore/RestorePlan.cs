@@ -21,9 +21,6 @@ public sealed record RestorePlan
     /// <summary>Selected directories, as full destination paths, created even when empty.</summary>
     public IReadOnlyList<string> Directories { get; init; } = [];
 
-    /// <summary>Selected files whose destination already existed when the plan was built.</summary>
-    public IReadOnlyList<string> Collisions { get; init; } = [];
-
     /// <summary>Selected files whose content object was already absent when the plan was built.</summary>
     public IReadOnlyList<string> MissingContent { get; init; } = [];
 }
@@ -32,7 +29,6 @@ public sealed record RestorePlanItem
 {
     public required string RelativePath { get; init; }
     public required string Hash { get; init; }
-    public long Size { get; init; }
     public required string DestinationPath { get; init; }
 }
 
@@ -52,7 +48,6 @@ public sealed record RestoreResult
 
 public sealed record RestoreProgress
 {
-    public ProtectionPhase Phase { get; init; } = ProtectionPhase.Restoring;
     public int FilesProcessed { get; init; }
     public int FilesTotal { get; init; }
     public string? CurrentPath { get; init; }
@@ -69,12 +64,5 @@ public sealed class RestoreContainmentException : Exception
         : base($"Restoring to '{path}' would write outside the destination '{root}'; it was refused." +
                (detail is null ? string.Empty : $" A file was left at '{detail}'."))
     {
-        Path = path;
-        Root = root;
-        Detail = detail;
     }
-
-    public string Path { get; }
-    public string Root { get; }
-    public string? Detail { get; }
 }

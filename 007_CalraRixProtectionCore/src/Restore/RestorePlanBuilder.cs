@@ -25,7 +25,6 @@ public static class RestorePlanBuilder
         var selected = selection.Select(RelativePath.Normalize).ToList();
         var items = new List<RestorePlanItem>();
         var directories = new List<string>();
-        var collisions = new List<string>();
         var missing = new List<string>();
 
         foreach (var item in manifest.Items)
@@ -53,16 +52,10 @@ public static class RestorePlanBuilder
                 continue;
             }
 
-            if (target.Exists(destination))
-            {
-                collisions.Add(item.Path);
-            }
-
             items.Add(new RestorePlanItem
             {
                 RelativePath = item.Path,
                 Hash = item.Hash,
-                Size = item.Size ?? 0,
                 DestinationPath = destination
             });
         }
@@ -74,7 +67,6 @@ public static class RestorePlanBuilder
             CollisionPolicy = collisionPolicy,
             Items = items,
             Directories = directories,
-            Collisions = collisions,
             MissingContent = missing
         };
     }

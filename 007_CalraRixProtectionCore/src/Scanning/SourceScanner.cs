@@ -81,13 +81,6 @@ public sealed class SourceScanner
                     pending.Push((entry.FullPath, relative));
                 }
             }
-
-            progress?.Report(new SnapshotProgress
-            {
-                Phase = ProtectionPhase.Scanning,
-                FilesProcessed = items.Count,
-                CurrentPath = directoryRelative
-            });
         }
 
         return new SourceScanResult
