@@ -83,6 +83,10 @@ public sealed class OcrTests : IDisposable
 
         await nest.Thumbnails.DeleteAsync(ids[0]);
         Assert.Equal([ids[0]], (await nest.CheckLibraryHealth.ExecuteAsync()).MissingThumbnails);
+        // A document whose stored file is gone too is passed over without stopping the repair.
+        var lost = (await nest.Documents.GetAsync(ids[1]))!;
+        File.Delete(nest.Storage.ResolveAbsolutePath(lost.StoredRelativePath));
+        await nest.Thumbnails.DeleteAsync(ids[1]);
         Assert.Equal(1, (await nest.Repair.ExecuteAsync()).ThumbnailsRegenerated);
         Assert.True(nest.Thumbnails.Exists(ids[0]));
     }

@@ -327,6 +327,7 @@ public sealed class NestJobTests : IDisposable
             () => nest.AssignToCollection.ExecuteAsync(doc.Id, collection.Id),
             () => nest.RemoveFromCollection.ExecuteAsync(doc.Id, collection.Id),
             () => nest.DeleteCollection.ExecuteAsync(collection.Id),
+            () => nest.RunOcr.ExecuteAsync(doc.Id),
         };
         foreach (var write in refused)
         {

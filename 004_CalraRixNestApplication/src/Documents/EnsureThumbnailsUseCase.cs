@@ -42,7 +42,18 @@ public sealed class EnsureThumbnailsUseCase
             return _thumbnailStore.Exists(document.Id);
         }
 
-        await using var source = await _storage.OpenReadAsync(document.StoredRelativePath, cancellationToken).ConfigureAwait(false);
+        // A document whose stored file is missing gets no thumbnail; the file itself is left to Relink.
+        Stream source;
+        try
+        {
+            source = await _storage.OpenReadAsync(document.StoredRelativePath, cancellationToken).ConfigureAwait(false);
+        }
+        catch (FileNotFoundException)
+        {
+            return false;
+        }
+
+        await using var _ = source;
         var generated = false;
         try
         {

@@ -14,5 +14,5 @@ public interface IOcrEngine
     // recognised text (possibly empty when nothing was read) plus the engine label.
     // Throws OcrUnavailableException when OCR cannot run (no model on this platform);
     // the caller treats that as "leave OCR state unchanged", not a failure.
-    Task<OcrPageResult> RecognizeAsync(Stream pageImage, CancellationToken cancellationToken = default);
+    Task<OcrPageResult?> RecognizeAsync(Stream pageImage, CancellationToken cancellationToken = default);
 }

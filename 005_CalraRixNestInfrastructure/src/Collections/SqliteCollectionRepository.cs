@@ -33,7 +33,7 @@ public sealed class SqliteCollectionRepository : ICollectionRepository
     public async Task<Collection> CreateAsync(string name, DateTimeOffset nowUtc, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
-        var collection = new Collection(new GroupId(Guid.NewGuid()), name.Trim());
+        var collection = new Collection(new GroupId(Guid.NewGuid()), name);
         await WriteNameAsync(
             "INSERT INTO collections (id, name, created_at_utc, updated_at_utc) VALUES ($id, $name, $now, $now);",
             collection.Id, collection.Name, nowUtc, cancellationToken).ConfigureAwait(false);
@@ -45,7 +45,7 @@ public sealed class SqliteCollectionRepository : ICollectionRepository
         ArgumentException.ThrowIfNullOrWhiteSpace(newName);
         return WriteNameAsync(
             "UPDATE collections SET name = $name, updated_at_utc = $now WHERE id = $id;",
-            id, newName.Trim(), nowUtc, cancellationToken);
+            id, newName, nowUtc, cancellationToken);
     }
 
     public Task DeleteAsync(GroupId id, CancellationToken cancellationToken = default) =>

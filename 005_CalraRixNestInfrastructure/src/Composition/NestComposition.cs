@@ -44,18 +44,17 @@ public sealed class NestComposition : IDisposable
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalraRix", "Nest", "app.db");
 
     public INestLibrary Library { get; private init; } = null!;
-    public SqliteConnectionFactory ConnectionFactory { get; private init; } = null!;
     public Application.IAppStateStore AppState { get; private init; } = null!;
-    public Application.Time.IClock Clock { get; private init; } = null!;
+
+    /// <summary>The clock the trial is measured by, which the licence banner reads too.</summary>
+    public CalraRix.Licensing.Core.IClock Clock { get; private init; } = null!;
 
     public IDocumentRepository Documents { get; private init; } = null!;
     public IDocumentStorage Storage { get; private init; } = null!;
     public IThumbnailStore Thumbnails { get; private init; } = null!;
     public ISearchIndex SearchIndex { get; private init; } = null!;
     public ICollectionRepository Collections { get; private init; } = null!;
-    public IExportArchiveFactory ExportArchives { get; private init; } = null!;
 
-    public EnsureThumbnailsUseCase EnsureThumbnails { get; private init; } = null!;
     public ImportDocumentUseCase Import { get; private init; } = null!;
     public ImportFromArchiveUseCase ImportFromArchive { get; private init; } = null!;
     public UpdateDocumentMetadataUseCase UpdateMetadata { get; private init; } = null!;
@@ -77,7 +76,6 @@ public sealed class NestComposition : IDisposable
     public RemoveDocumentFromCollectionUseCase RemoveFromCollection { get; private init; } = null!;
 
     public ILicenseStateProvider LicenseState { get; private init; } = null!;
-    public IAppAccessPolicy AccessPolicy { get; private init; } = null!;
     public ImportLicenseUseCase ImportLicense { get; private init; } = null!;
 
     /// <summary>
@@ -105,7 +103,8 @@ public sealed class NestComposition : IDisposable
         var validator = new EcdsaLicenseValidator(policy);
         var licenseStore = new SqliteLicenseStore(licensingAppState, validator);
         var trialStore = new SqliteTrialStateStore(licensingAppState, NullLogger<SqliteTrialStateStore>.Instance);
-        var trialService = new TrialService(policy, trialStore, licensingClock ?? new SystemClock());
+        licensingClock ??= new SystemClock();
+        var trialService = new TrialService(policy, trialStore, licensingClock);
         var licenseState = new LicenseStateProvider(licenseStore, trialService);
         await licenseState.RefreshAsync(cancellationToken).ConfigureAwait(false);
         var accessPolicy = new AppAccessPolicy(licenseState);
@@ -140,16 +139,13 @@ public sealed class NestComposition : IDisposable
         return new NestComposition(licensingAppState, validator, ocrEngine)
         {
             Library = library,
-            ConnectionFactory = connectionFactory,
             AppState = new NestAppStateStore(connectionFactory),
-            Clock = clock,
+            Clock = licensingClock,
             Documents = documents,
             Storage = storage,
             Thumbnails = thumbnails,
             SearchIndex = searchIndex,
             Collections = collections,
-            ExportArchives = new ZipExportArchiveFactory(),
-            EnsureThumbnails = ensureThumbnails,
             Import = import,
             ImportFromArchive = new ImportFromArchiveUseCase(
                 library, documents, new ZipImportArchiveFactory(), import, updateMetadata, accessPolicy),
@@ -171,7 +167,6 @@ public sealed class NestComposition : IDisposable
             AssignToCollection = new AssignDocumentToCollectionUseCase(collections, clock, accessPolicy),
             RemoveFromCollection = new RemoveDocumentFromCollectionUseCase(collections, accessPolicy),
             LicenseState = licenseState,
-            AccessPolicy = accessPolicy,
             ImportLicense = new ImportLicenseUseCase(validator, licenseStore, licenseState),
         };
     }

@@ -32,7 +32,7 @@ public sealed class TesseractOcrEngine : IOcrEngine, IDisposable
         _language = string.IsNullOrWhiteSpace(language) ? "eng" : language;
     }
 
-    public async Task<OcrPageResult> RecognizeAsync(Stream pageImage, CancellationToken cancellationToken = default)
+    public async Task<OcrPageResult?> RecognizeAsync(Stream pageImage, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(pageImage);
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -67,7 +67,7 @@ public sealed class TesseractOcrEngine : IOcrEngine, IDisposable
         }
     }
 
-    private OcrPageResult RecognizeCore(byte[] pngBytes)
+    private OcrPageResult? RecognizeCore(byte[] pngBytes)
     {
         // A per-page failure (a corrupt or pathological rasterized page, a native Tesseract error) surfaces as a
         // null result rather than a thrown exception. A missing tessdata folder still throws.
@@ -83,7 +83,7 @@ public sealed class TesseractOcrEngine : IOcrEngine, IDisposable
         }
         catch
         {
-            return null!;
+            return null;
         }
     }
 
