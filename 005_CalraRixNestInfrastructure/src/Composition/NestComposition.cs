@@ -120,7 +120,8 @@ public sealed class NestComposition : IDisposable
             TxtTextExtractor.EngineVersion + ";" + DocxTextExtractor.EngineVersion);
         var ensureThumbnails = new EnsureThumbnailsUseCase(storage, thumbnails, new Dictionary<FileKind, IThumbnailGenerator>
         {
-            [FileKind.Pdf] = new PdfThumbnailGenerator(),
+            // The first page at 144 dpi: a Letter page renders 1224 px wide, above the card width.
+            [FileKind.Pdf] = new ImageThumbnailGenerator(pdf => DocnetPdfPageRenderer.RenderPage(pdf, 0, 144)),
             [FileKind.Jpeg] = new ImageThumbnailGenerator(),
             [FileKind.Png] = new ImageThumbnailGenerator(),
             [FileKind.Bmp] = new ImageThumbnailGenerator(),

@@ -5,12 +5,20 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
 /// JPEG, PNG, BMP and GIF thumbnails: Skia decodes the image (the first frame of a GIF), then the shared top-crop
-/// 4:3 + Mitchell step.
+/// 4:3 + Mitchell step. PDF thumbnails take the same step over the first page their decoder renders.
 /// </summary>
 public sealed class ImageThumbnailGenerator : IThumbnailGenerator
 {
     /// <summary>Bump when the decode or composition changes.</summary>
     public const string EngineVersion = "ImageSkia/topCrop4x3+mitchell/v1";
+
+    private readonly Func<byte[], SKBitmap?> _decode;
+
+    /// <param name="decode">Turns the file's bytes into the picture to frame; Skia's image decoder when omitted.</param>
+    public ImageThumbnailGenerator(Func<byte[], SKBitmap?>? decode = null)
+    {
+        _decode = decode ?? SKBitmap.Decode;
+    }
 
     public async Task<bool> TryGenerateAsync(Stream imageStream, Stream outputPng, int targetWidthPx, CancellationToken cancellationToken = default)
     {
@@ -33,7 +41,7 @@ public sealed class ImageThumbnailGenerator : IThumbnailGenerator
             return await Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using var source = SKBitmap.Decode(imageBytes);
+                using var source = _decode(imageBytes);
                 // An undecodable image means no thumbnail, not an exception.
                 if (source is null || source.Width <= 0 || source.Height <= 0)
                     return false;
