@@ -15,7 +15,8 @@ public static class Program
     {
         var libraryRoot = args.Length > 0
             ? args[0]
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalraRix", "Nest", "Library");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.Create), "CalraRix", "Nest", "Library");
 
         using var nest = NestComposition.OpenAsync(libraryRoot).GetAwaiter().GetResult();
         var viewModel = new MainWindowViewModel(nest);

@@ -38,12 +38,21 @@ var retention = new RetentionService(archive, new LocalRetentionStore(archiveRoo
 var verifier = new SnapshotVerifier(archive, content, new LocalVerificationStore(archiveRoot));
 
 jobs.EnsureCatalogReflectsArchive();
-var job = jobs.CreateJob(new CreateJobRequest
+ProtectionJob job;
+try
 {
-    Name = Path.GetFileName(source),
-    SourceRootPath = source,
-    ArchiveRootPath = archiveRoot,
-});
+    job = jobs.CreateJob(new CreateJobRequest
+    {
+        Name = Path.GetFileName(source),
+        SourceRootPath = source,
+        ArchiveRootPath = archiveRoot,
+    });
+}
+catch (JobValidationException ex)
+{
+    Console.Error.WriteLine(ex.Message);
+    return 1;
+}
 Console.WriteLine($"Job: {job.Id} '{job.Name}' {job.SourceRootPath} -> {job.ArchiveRootPath}");
 
 var result = snapshots.CreateSnapshot(job.Id);

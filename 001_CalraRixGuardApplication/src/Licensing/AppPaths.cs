@@ -13,7 +13,8 @@ public static class AppPaths
     /// Per user, since it sits under local application data; e.g. a root of ...\CalraRix\Guard.
     /// </summary>
     public static string AppDataRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Vendor, Product);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), Vendor, Product);
 
     public static string AppStateDatabase => Path.Combine(AppDataRoot, "app.db");
 

@@ -41,7 +41,8 @@ public sealed class NestComposition : IDisposable
 
     /// <summary>Per-user app database for licence and trial: LocalApplicationData/CalraRix/Nest/app.db.</summary>
     public static string DefaultAppDatabasePath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalraRix", "Nest", "app.db");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "CalraRix", "Nest", "app.db");
 
     public INestLibrary Library { get; private init; } = null!;
     public Application.IAppStateStore AppState { get; private init; } = null!;
