@@ -50,6 +50,18 @@ public sealed class OcrTests : IDisposable
     }
 
     [Fact]
+    public async Task A_pdf_text_layer_is_extracted_at_import_and_an_unreadable_pdf_is_still_imported()
+    {
+        using var nest = await _temp.OpenAsync();
+        var pdf = (await nest.Import.ExecuteAsync(_temp.Pdf("letter.pdf", "Meadow lantern", "Copper harvest"))).Document;
+        var broken = (await nest.Import.ExecuteAsync(_temp.Write("broken.pdf", "not a pdf"u8.ToArray()))).Document;
+
+        Assert.Equal((TextExtractionStatus.Complete, OcrStatus.NotRequired), (pdf.TextExtractionStatus, pdf.OcrStatus));
+        Assert.Equal(pdf.Id, Assert.Single(await nest.Search.ExecuteAsync("harvest")).Document.Id);
+        Assert.Equal(TextExtractionStatus.Failed, broken.TextExtractionStatus);
+    }
+
+    [Fact]
     public async Task Ocr_records_NotSupported_for_text_and_Failed_for_an_unreadable_stored_file()
     {
         using var nest = await _temp.OpenAsync();

@@ -117,8 +117,8 @@ public sealed class NestComposition : IDisposable
         var searchIndex = new SqliteSearchIndex(connectionFactory);
         var collections = new SqliteCollectionRepository(connectionFactory);
         var textExtractor = new CompositeTextExtractor(
-            [new TxtTextExtractor(), new DocxTextExtractor()],
-            TxtTextExtractor.EngineVersion + ";" + DocxTextExtractor.EngineVersion);
+            [new TxtTextExtractor(), new DocxTextExtractor(), new PdfTextExtractor()],
+            TxtTextExtractor.EngineVersion + ";" + DocxTextExtractor.EngineVersion + ";" + PdfTextExtractor.EngineVersion);
         var ensureThumbnails = new EnsureThumbnailsUseCase(storage, thumbnails, new Dictionary<FileKind, IThumbnailGenerator>
         {
             // The first page at 144 dpi: a Letter page renders 1224 px wide, above the card width.
