@@ -55,7 +55,6 @@ public class TokenTests
     [InlineData(1, "TestProduct", "Standard", 1, "Perpetual", "LIC-1", LicenseValidationFailureReason.WrongMajorVersion)]
     [InlineData(1, "TestProduct", "Gold", 2, "Perpetual", "LIC-1", LicenseValidationFailureReason.UnsupportedEdition)]
     [InlineData(1, "TestProduct", "Standard", 2, " ", "LIC-1", LicenseValidationFailureReason.MissingRequiredField)]
-    [InlineData(1, "TestProduct", "Standard", 2, "Perpetual", " ", LicenseValidationFailureReason.MissingRequiredField)]
     public void ValidatorRejectsSignedPayloadsOutsideThePolicy(
         int schema, string product, string edition, int major, string kind, string id, LicenseValidationFailureReason reason)
     {

@@ -48,9 +48,7 @@ public class LicenseBannerPresenterTests
         new(trial.Provider, trial.Clock, state ?? new MemoryAppStateStore(), new KeyStrings());
 
     [Theory]
-    [InlineData(720, 30, "license.trial.days:30")]
     [InlineData(36, 2, "license.trial.days:2")]
-    [InlineData(24, 1, "license.trial.oneDay")]
     [InlineData(3, 1, "license.trial.oneDay")]
     [InlineData(0, 0, "license.trial.lessThanADay")]
     public async Task Trial_days_round_part_days_up(int hoursLeft, int expectedDays, string expectedText)

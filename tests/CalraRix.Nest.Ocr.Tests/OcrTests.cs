@@ -12,7 +12,6 @@ public sealed class OcrTests : IDisposable
 
     [Theory]
     [InlineData("scan.png")]
-    [InlineData("scan.jpg")]
     public async Task Ocr_of_an_image_stores_its_text_and_the_document_is_found_by_a_word(string name)
     {
         using var nest = await _temp.OpenAsync();

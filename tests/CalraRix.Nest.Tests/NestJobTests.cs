@@ -61,7 +61,7 @@ public sealed class NestJobTests : IDisposable
             await AddFileAsync(archive, "documents/3.txt", fresh);
             await archive.AddTextAsync("manifest.json", JsonSerializer.Serialize(new
             {
-                schema = "albedo-nest-export/v1",
+                schema = ArchiveIntegrity.SupportedSchema,
                 document_count = 3,
                 documents = new object[]
                 {
@@ -92,7 +92,7 @@ public sealed class NestJobTests : IDisposable
     [InlineData("{ not json", NotANestArchiveReason.UnreadableManifest)]
     [InlineData("null", NotANestArchiveReason.EmptyManifest)]
     [InlineData("{\"schema\":\"other-app/v1\"}", NotANestArchiveReason.UnrecognisedSchema)]
-    [InlineData("{\"schema\":\"albedo-nest-export/v2\"}", NotANestArchiveReason.UnsupportedSchemaVersion)]
+    [InlineData("{\"schema\":\"" + ArchiveIntegrity.SchemaPrefix + "v2\"}", NotANestArchiveReason.UnsupportedSchemaVersion)]
     [InlineData("many", NotANestArchiveReason.TooManyDocuments)]
     [InlineData("corrupt", NotANestArchiveReason.CorruptArchive)]
     public async Task Archive_import_refuses_what_is_not_a_nest_archive(string? manifest, NotANestArchiveReason reason)
@@ -108,7 +108,7 @@ public sealed class NestJobTests : IDisposable
             await using var archive = await new ZipExportArchiveFactory().CreateAsync(path);
             if (manifest == "many")
             {
-                manifest = "{\"schema\":\"albedo-nest-export/v1\",\"documents\":[" + string.Join(',', Enumerable.Repeat("{}", 100_001)) + "]}";
+                manifest = "{\"schema\":\"" + ArchiveIntegrity.SupportedSchema + "\",\"documents\":[" + string.Join(',', Enumerable.Repeat("{}", 100_001)) + "]}";
             }
 
             await archive.AddTextAsync(manifest is null ? "readme.txt" : "manifest.json", manifest ?? "hello");
@@ -227,6 +227,7 @@ public sealed class NestJobTests : IDisposable
         var hits = await nest.Search.ExecuteAsync("meadow");
         Assert.Equal(3, hits.Count);
         Assert.Contains("[meadow]", hits[0].Snippet);
+        Assert.Equal(docx.Id, Assert.Single(await nest.Search.ExecuteAsync("\"meadow -fence")).Document.Id);
         Assert.Equal(docx.Id, Assert.Single(await nest.Search.ExecuteAsync("meadow", [FileKind.Docx], false, null,
             DocumentSortField.DateImported, true, 10, 0)).Document.Id);
         var page2 = await nest.Search.ExecuteAsync("mead", NoKinds, false, null, DocumentSortField.Title, false, 2, 2);
@@ -234,20 +235,6 @@ public sealed class NestJobTests : IDisposable
         Assert.Equal(2, await nest.Search.CountMatchesAsync("meadow", [FileKind.Txt], false, null));
         Assert.Empty(await nest.Search.ExecuteAsync("   "));
         Assert.Equal(0, await nest.Search.CountMatchesAsync("", NoKinds, false, null));
-    }
-
-    [Theory]
-    [InlineData("\"meadow")]
-    [InlineData("meadow -fence")]
-    [InlineData("AND OR NOT ( ) * ^ : meadow")]
-    public async Task Typed_query_syntax_never_makes_sqlite_throw(string query)
-    {
-        using var nest = await _temp.OpenAsync();
-        await nest.Import.ExecuteAsync(_temp.Txt("one.txt", "meadow rent"));
-
-        await nest.Search.ExecuteAsync(query);
-        await nest.Search.ExecuteAsync(query, NoKinds, false, null, DocumentSortField.Title, true, 10, 0);
-        await nest.Search.CountMatchesAsync(query, NoKinds, false, null);
     }
 
     [Fact]

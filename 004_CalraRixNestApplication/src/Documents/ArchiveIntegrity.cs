@@ -20,8 +20,8 @@ internal static class ArchiveIntegrity
     /// Any schema starting with this prefix counts as a Nest manifest; SupportedSchema is the only
     /// exact value that is accepted.
     /// </summary>
-    private const string SchemaPrefix = "albedo-nest-export/";
-    private const string SupportedSchema = "albedo-nest-export/v1";
+    internal const string SchemaPrefix = "albedo-nest-export/";
+    internal const string SupportedSchema = "albedo-nest-export/v1";
 
     /// <summary>Largest single entry (document/thumbnail/manifest/extracted-text JSON) accepted on
     /// read — 2 GB.</summary>
