@@ -56,6 +56,7 @@ public sealed class SqliteCollectionRepository : ICollectionRepository
             cancellationToken);
 
     public Task AddMembershipAsync(DocumentId documentId, GroupId groupId, DateTimeOffset nowUtc, CancellationToken cancellationToken = default) =>
+        // Assigning a document that is already a member changes nothing rather than failing.
         _connectionFactory.WriteAsync(
             "INSERT OR IGNORE INTO document_groups (group_id, document_id, added_at_utc) VALUES ($groupId, $documentId, $now);",
             command =>

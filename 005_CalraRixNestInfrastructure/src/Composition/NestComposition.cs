@@ -28,6 +28,8 @@ namespace CalraRix.Nest.Infrastructure.Composition;
 /// </summary>
 public sealed class NestComposition : IDisposable
 {
+    // Kept only so Dispose can release them: the app database, the validator's key and the OCR
+    // engine's native handle.
     private readonly LicensingAppStateStore _licensingAppState;
     private readonly EcdsaLicenseValidator _validator;
     private readonly TesseractOcrEngine _ocrEngine;
@@ -107,9 +109,11 @@ public sealed class NestComposition : IDisposable
         licensingClock ??= new SystemClock();
         var trialService = new TrialService(policy, trialStore, licensingClock);
         var licenseState = new LicenseStateProvider(licenseStore, trialService);
+        // Until the first refresh the state reads as an expired trial, which would refuse every write.
         await licenseState.RefreshAsync(cancellationToken).ConfigureAwait(false);
         var accessPolicy = new AppAccessPolicy(licenseState);
 
+        // Nest's use cases take their own IClock; the licensing clock above only measures the trial.
         var clock = new Time.SystemClock();
         var documents = new SqliteDocumentRepository(connectionFactory);
         var storage = new LocalDocumentStorage(library.RootPath);

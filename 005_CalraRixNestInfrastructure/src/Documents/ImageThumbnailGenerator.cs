@@ -9,9 +9,6 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 /// </summary>
 public sealed class ImageThumbnailGenerator : IThumbnailGenerator
 {
-    /// <summary>Bump when the decode or composition changes.</summary>
-    public const string EngineVersion = "ImageSkia/topCrop4x3+mitchell/v1";
-
     private readonly Func<byte[], SKBitmap?> _decode;
 
     /// <param name="decode">Turns the file's bytes into the picture to frame; Skia's image decoder when omitted.</param>

@@ -118,13 +118,13 @@ public sealed class SqliteDocumentRepository : IDocumentRepository
     public async Task<bool> ExistsByContentHashAsync(string contentHash, CancellationToken cancellationToken = default) =>
         await _connectionFactory.ScalarIntAsync(
             "SELECT EXISTS (SELECT 1 FROM documents WHERE content_hash = $hash);",
-            command => command.Parameters.AddWithValue("$hash", contentHash ?? string.Empty),
+            command => command.Parameters.AddWithValue("$hash", contentHash),
             cancellationToken).ConfigureAwait(false) == 1;
 
     public Task<IReadOnlyList<DocumentId>> FindIdsByContentHashAsync(string contentHash, CancellationToken cancellationToken = default) =>
         _connectionFactory.QueryAsync(
             "SELECT id FROM documents WHERE content_hash = $hash ORDER BY imported_at_utc, id;",
-            command => command.Parameters.AddWithValue("$hash", contentHash ?? string.Empty),
+            command => command.Parameters.AddWithValue("$hash", contentHash),
             reader => DocumentId.Parse(reader.GetString(0)),
             cancellationToken);
 
@@ -258,6 +258,8 @@ public sealed class SqliteDocumentRepository : IDocumentRepository
                 was_truncated = excluded.was_truncated, extracted_at_utc = excluded.extracted_at_utc;
             """,
             command => BindResult(command, id, status.ToString(), text, engineName, wasTruncated, extractedAtUtc),
+            // The OCR text is already computed, so the save runs to completion even if the caller
+            // cancels.
             CancellationToken.None);
 
     public Task DeleteAsync(DocumentId id, CancellationToken cancellationToken = default) =>
@@ -287,7 +289,7 @@ public sealed class SqliteDocumentRepository : IDocumentRepository
         p.AddWithValue("$source", (object?)metadata.Source ?? DBNull.Value);
         p.AddWithValue("$notes", (object?)metadata.Notes ?? DBNull.Value);
         p.AddWithValue("$category", (int)metadata.Category);
-        p.AddWithValue("$tags", JsonSerializer.Serialize((metadata.Tags ?? Array.Empty<Tag>()).Select(t => t.Name)));
+        p.AddWithValue("$tags", JsonSerializer.Serialize(metadata.Tags.Select(t => t.Name)));
         p.AddWithValue("$originalFileName", document.OriginalFileName);
         p.AddWithValue("$storedRelativePath", document.StoredRelativePath);
         p.AddWithValue("$contentHash", document.ContentHash);
@@ -309,7 +311,7 @@ public sealed class SqliteDocumentRepository : IDocumentRepository
         command.Parameters.AddWithValue("$id", id.ToString());
         command.Parameters.AddWithValue("$status", status);
         command.Parameters.AddWithValue("$text", (object?)text ?? DBNull.Value);
-        command.Parameters.AddWithValue("$engine", engineName ?? string.Empty);
+        command.Parameters.AddWithValue("$engine", engineName);
         command.Parameters.AddWithValue("$truncated", wasTruncated ? 1 : 0);
         command.Parameters.AddWithValue("$at", FormatUtc(at));
     }

@@ -15,6 +15,7 @@ namespace CalraRix.Nest.Infrastructure.Search;
 /// </summary>
 public sealed partial class SqliteSearchIndex : ISearchIndex
 {
+    /// <summary>Column -1 takes the snippet from whichever column matched, title or body.</summary>
     private const string Snippet = "snippet(fts_index, -1, '[', ']', '…', 16)";
 
     private readonly SqliteConnectionFactory _connectionFactory;
@@ -26,12 +27,12 @@ public sealed partial class SqliteSearchIndex : ISearchIndex
 
     public Task IndexAsync(DocumentRecord document, string? extractedText, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(document);
         var metadata = document.Metadata;
         var title = string.Join(' ', new[] { metadata.Title, metadata.Source, metadata.Notes, document.OriginalFileName }
-            .Concat((metadata.Tags ?? Array.Empty<Tag>()).Select(t => t.Name))
+            .Concat(metadata.Tags.Select(t => t.Name))
             .Where(s => !string.IsNullOrWhiteSpace(s)));
 
+        // An FTS5 table has no unique key to upsert on, so the document's old row is deleted first.
         return _connectionFactory.WriteAsync(
             """
             DELETE FROM fts_index WHERE document_id = $id;
@@ -141,7 +142,7 @@ public sealed partial class SqliteSearchIndex : ISearchIndex
     /// </summary>
     internal static string? ToMatchExpression(SearchQuery query)
     {
-        var words = WordPattern().Matches(query?.Text ?? string.Empty).Select(m => "\"" + m.Value + "\"*").ToList();
+        var words = WordPattern().Matches(query.Text).Select(m => "\"" + m.Value + "\"*").ToList();
         return words.Count == 0 ? null : string.Join(' ', words);
     }
 
