@@ -3,6 +3,7 @@ using CalraRix.Guard.Application.Licensing;
 using CalraRix.Guard.Application.Restore;
 using CalraRix.Guard.Application.Retention;
 using CalraRix.Guard.Application.Snapshots;
+using CalraRix.Protection.Core.FileSystem;
 using CalraRix.Protection.Core.Verification;
 using CalraRix.Protection.LocalStore;
 
@@ -50,7 +51,8 @@ internal sealed class GuardWorld : IDisposable
     }
 
     /// <summary>Without a policy the services run behind a fresh trial on the test's app database.</summary>
-    public GuardServices Services(IGuardAccessPolicy? accessPolicy = null, LocalArchiveCatalog? catalog = null)
+    public GuardServices Services(IGuardAccessPolicy? accessPolicy = null, LocalArchiveCatalog? catalog = null,
+        IScanFileSystem? scanFileSystem = null, ISourceReader? sourceReader = null, TimeProvider? clock = null)
     {
         if (accessPolicy is null)
         {
@@ -63,11 +65,11 @@ internal sealed class GuardWorld : IDisposable
         var jobs = new JobService(catalog ?? OpenCatalog(), Archive, accessPolicy: accessPolicy, archiveLock: archiveLock);
         return new GuardServices(
             jobs,
-            new SnapshotService(jobs, Archive, new LocalScanFileSystem(), new LocalSnapshotStore(ArchiveRoot, archiveLock: archiveLock),
-                new LocalSourceReader(), accessPolicy, archiveLock: archiveLock),
+            new SnapshotService(jobs, Archive, scanFileSystem ?? new LocalScanFileSystem(), new LocalSnapshotStore(ArchiveRoot, archiveLock: archiveLock),
+                sourceReader ?? new LocalSourceReader(), accessPolicy, timeProvider: clock, archiveLock: archiveLock),
             new RestoreService(Archive, Content, new LocalRestoreTarget(), new LocalRestoreLogWriter(ArchiveRoot), archiveLock: archiveLock),
             new RetentionService(Archive, new LocalRetentionStore(ArchiveRoot), archiveLock, new LocalRetentionLogWriter(ArchiveRoot),
-                accessPolicy: accessPolicy),
+                timeProvider: clock, accessPolicy: accessPolicy),
             new SnapshotVerifier(Archive, Content, new LocalVerificationStore(ArchiveRoot)));
     }
 

@@ -1,25 +1,15 @@
-using CalraRix.Protection.Core.Manifests;
 using CalraRix.Protection.Core.Restore;
 using CalraRix.Protection.Core.Snapshots;
-using CalraRix.Protection.LocalStore;
 
 namespace CalraRix.Protection.Tests;
 
 public sealed class RestoreTests : IDisposable
 {
-    private readonly TestArchive _a = new();
+    private readonly GuardWorld _w = new();
 
-    public void Dispose() => _a.Dispose();
+    public void Dispose() => _w.Dispose();
 
-    private RestorePlan Plan(SnapshotManifest manifest, CollisionPolicy policy, params string[] selection) =>
-        RestorePlanBuilder.Build(manifest, selection, _a.Target, policy,
-            new LocalContentReader(_a.ArchiveRoot), new LocalRestoreTarget());
-
-    private RestoreResult Execute(RestorePlan plan) =>
-        new RestoreExecutor(new LocalContentReader(_a.ArchiveRoot), new LocalRestoreTarget(),
-            new LocalRestoreLogWriter(_a.ArchiveRoot), timeProvider: _a.Clock).Execute(plan, "job1");
-
-    private string TargetFile(string relative) => Path.Combine(_a.Target, relative);
+    private string TargetFile(string relative) => Path.Combine(_w.RestoreRoot, relative);
 
     [Theory]
     [InlineData(CollisionPolicy.SkipExisting, "old", null)]
@@ -27,14 +17,16 @@ public sealed class RestoreTests : IDisposable
     [InlineData(CollisionPolicy.Overwrite, "archived b", null)]
     public void Restores_a_selection_under_each_collision_policy(CollisionPolicy policy, string bAfter, string? renamed)
     {
-        _a.Write("sub/b.txt", "archived b");
-        _a.Write("sub/deep/c.txt", "archived c");
-        _a.Write("other.txt", "not selected");
-        var snapshot = _a.Snapshot();
+        _w.Write("sub/b.txt", "archived b");
+        _w.Write("sub/deep/c.txt", "archived c");
+        _w.Write("other.txt", "not selected");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request());
+        var snapshot = s.Snapshots.CreateSnapshot(job.Id);
         Directory.CreateDirectory(TargetFile("sub"));
         File.WriteAllText(TargetFile("sub/b.txt"), "old");
 
-        var result = Execute(Plan(_a.Manifest(snapshot.SnapshotId), policy, "sub"));
+        var result = s.Restore.Execute(s.Restore.BuildPlan(job.Id, snapshot.SnapshotId, ["sub"], _w.RestoreRoot, policy), job.Id);
 
         Assert.Equal(bAfter, File.ReadAllText(TargetFile("sub/b.txt")));
         Assert.Equal("archived c", File.ReadAllText(TargetFile("sub/deep/c.txt")));
@@ -47,7 +39,7 @@ public sealed class RestoreTests : IDisposable
 
         Assert.Equal(policy == CollisionPolicy.SkipExisting ? 1 : 2, result.RestoredCount);
         Assert.Equal(RestoreStatus.CompletedWithWarnings, result.Status);
-        Assert.Single(Directory.GetFiles(Path.Combine(_a.ArchiveRoot, "jobs", "job1", "logs", "restore")));
+        Assert.Single(Directory.GetFiles(_w.Paths.RestoreLogDirectory(job.Id)));
         // No temporary file is left beside the restored ones.
         Assert.Equal(renamed is null ? 1 : 2, Directory.GetFiles(TargetFile("sub")).Length);
     }
@@ -55,36 +47,42 @@ public sealed class RestoreTests : IDisposable
     [Fact]
     public void A_corrupted_object_is_reported_and_not_written()
     {
-        _a.Write("good.txt", "good");
-        _a.Write("bad.txt", "bad content");
-        var manifest = _a.Manifest(_a.Snapshot().SnapshotId);
-        File.WriteAllText(_a.ObjectFile(manifest.Items.Single(i => i.Path == "bad.txt").Hash!), "tampered");
+        _w.Write("good.txt", "good");
+        _w.Write("bad.txt", "bad content");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request());
+        var snapshot = s.Snapshots.CreateSnapshot(job.Id);
+        var bad = _w.Archive.ReadManifest(job.Id, snapshot.SnapshotId)!.Items.Single(i => i.Path == "bad.txt");
+        File.WriteAllText(_w.Paths.ContentObjectFile(bad.Hash!), "tampered");
 
-        var result = Execute(Plan(manifest, CollisionPolicy.SkipExisting));
+        var result = s.Restore.Execute(s.Restore.BuildPlan(job.Id, snapshot.SnapshotId, [], _w.RestoreRoot, CollisionPolicy.SkipExisting), job.Id);
 
         Assert.Equal(["bad.txt"], result.CorruptContent);
         Assert.Equal(1, result.FailedCount);
-        Assert.Equal(["good.txt"], Directory.GetFiles(_a.Target).Select(Path.GetFileName));
+        Assert.Equal(["good.txt"], Directory.GetFiles(_w.RestoreRoot).Select(Path.GetFileName));
     }
 
     [Fact]
     public void A_path_that_would_leave_the_target_is_refused()
     {
-        _a.Write("sub/f.txt", "f");
-        var manifest = _a.Manifest(_a.Snapshot().SnapshotId);
-        var escaping = manifest with
-        {
-            Items = [new ManifestItem { Path = "../escaped.txt", Type = ItemType.File, State = ItemChangeState.Added, Hash = manifest.Items.Single(i => i.Path == "sub/f.txt").Hash }]
-        };
-        Assert.Throws<RestoreContainmentException>(() => Plan(escaping, CollisionPolicy.Overwrite));
+        _w.Write("sub/f.txt", "f");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request());
+        var id = s.Snapshots.CreateSnapshot(job.Id).SnapshotId;
 
         // A link already in the target that points elsewhere is not followed.
-        var outside = Path.Combine(_a.Root, "outside");
+        var outside = Path.Combine(_w.Root, "outside");
         Directory.CreateDirectory(outside);
-        Directory.CreateDirectory(_a.Target);
+        Directory.CreateDirectory(_w.RestoreRoot);
         Directory.CreateSymbolicLink(TargetFile("sub"), outside);
-        Assert.Throws<RestoreContainmentException>(() => Execute(Plan(manifest, CollisionPolicy.Overwrite)));
+        var plan = s.Restore.BuildPlan(job.Id, id, [], _w.RestoreRoot, CollisionPolicy.Overwrite);
+        Assert.Throws<RestoreContainmentException>(() => s.Restore.Execute(plan, job.Id));
         Assert.Empty(Directory.GetFileSystemEntries(outside));
-        Assert.False(File.Exists(Path.Combine(_a.Root, "escaped.txt")));
+
+        var manifestFile = Path.Combine(_w.Paths.SnapshotDirectory(job.Id, id), "manifest.json");
+        File.WriteAllText(manifestFile, File.ReadAllText(manifestFile).Replace("\"sub/f.txt\"", "\"../escaped.txt\""));
+        Assert.Throws<RestoreContainmentException>(() =>
+            s.Restore.BuildPlan(job.Id, id, [], _w.RestoreRoot, CollisionPolicy.Overwrite, allowUntrustedManifest: true));
+        Assert.False(File.Exists(Path.Combine(_w.Root, "escaped.txt")));
     }
 }

@@ -1,6 +1,4 @@
 using CalraRix.Protection.Core.Jobs;
-using CalraRix.Protection.Core.Retention;
-using CalraRix.Protection.Core.Snapshots;
 using CalraRix.Protection.Core.Storage;
 using CalraRix.Protection.LocalStore;
 
@@ -8,15 +6,12 @@ namespace CalraRix.Protection.Tests;
 
 public sealed class RetentionTests : IDisposable
 {
-    private readonly TestArchive _a = new();
+    private readonly GuardWorld _w = new();
 
-    public void Dispose() => _a.Dispose();
+    public void Dispose() => _w.Dispose();
 
-    private List<CommittedSnapshot> Committed(string jobId) => _a.Store.ListCommittedSnapshotIds(jobId)
-        .Select(id => _a.Manifest(id, jobId))
-        .Select(m => new CommittedSnapshot(m.SnapshotId, m.CreatedUtc,
-            m.Items.Where(i => i.Type == ItemType.File && i.State != ItemChangeState.Deleted).Select(i => i.Hash!).ToList()))
-        .ToList();
+    private string ObjectFile(string jobId, string snapshotId, string path) => _w.Paths.ContentObjectFile(
+        _w.Archive.ReadManifest(jobId, snapshotId)!.Items.Single(i => i.Path == path).Hash!);
 
     public static TheoryData<RetentionPolicy> Policies => new() { RetentionPolicy.KeepLast(1), RetentionPolicy.OlderThanDays(1) };
 
@@ -24,64 +19,63 @@ public sealed class RetentionTests : IDisposable
     [MemberData(nameof(Policies))]
     public void Plans_and_applies_retention_keeping_objects_still_referenced(RetentionPolicy policy)
     {
-        // Three daily snapshots of job1; job2 (same archive) shares one file's content.
+        // Three daily snapshots of one job; a second job in the same archive shares one file's content.
+        var clock = new TestClock();
+        var s = _w.Services(clock: clock);
+        var job = s.Jobs.CreateJob(_w.Request());
         var ids = new List<string>();
-        _a.Write("shared.txt", "shared");
+        _w.Write("shared.txt", "shared");
         foreach (var day in new[] { "day0", "day1", "day2" })
         {
-            _a.Write("daily.txt", day);
-            ids.Add(_a.Snapshot(ids.LastOrDefault()).SnapshotId);
-            _a.Clock.Now = _a.Clock.Now.AddDays(1);
+            _w.Write("daily.txt", day);
+            ids.Add(s.Snapshots.CreateSnapshot(job.Id).SnapshotId);
+            clock.Now = clock.Now.AddDays(1);
         }
 
-        var otherSource = Path.Combine(_a.Root, "other");
+        var otherSource = Path.Combine(_w.Root, "other");
         Directory.CreateDirectory(otherSource);
         File.WriteAllText(Path.Combine(otherSource, "copy.txt"), "day0");
-        var otherJob = _a.Job with { Id = "job2", SourceRootPath = otherSource };
-        _a.Snapshot(job: otherJob);
-        var objectsBefore = new LocalRetentionStore(_a.ArchiveRoot).ListObjects();
-        var day1Hash = _a.Manifest(ids[1]).Items.Single(i => i.Path == "daily.txt").Hash!;
-        var day0Hash = _a.Manifest(ids[0]).Items.Single(i => i.Path == "daily.txt").Hash!;
+        _w.Archive.WriteJobDescriptor(CatalogMapping.ToDescriptor(job with { Id = "job2", SourceRootPath = otherSource }));
+        s.Jobs.EnsureCatalogReflectsArchive();
+        s.Snapshots.CreateSnapshot("job2");
+        var objects = new LocalRetentionStore(_w.ArchiveRoot);
+        var objectsBefore = objects.ListObjects().Count;
+        var day1Object = ObjectFile(job.Id, ids[1], "daily.txt");
 
-        var store = new LocalRetentionStore(_a.ArchiveRoot);
-        var plan = RetentionPlanner.BuildPlan("job1", Committed("job1"), store.ListObjects(), policy,
-            _a.Clock.GetUtcNow().UtcDateTime.AddHours(-23), Committed("job2"));
-        Assert.False(plan.Aborted);
-        foreach (var id in plan.SnapshotsToDelete) store.DeleteSnapshot("job1", id);
-        foreach (var hash in plan.ObjectsToDelete) store.QuarantineObject(hash);
-        store.PurgeQuarantine();
+        var result = s.Retention.Run(job.Id, policy);
 
-        Assert.Equal([ids[0], ids[1]], plan.SnapshotsToDelete.Order());
-        Assert.Equal([ids[2]], _a.Store.ListCommittedSnapshotIds("job1"));
-        Assert.Equal(1, plan.SurvivingSnapshotCount);
-        Assert.Equal([day1Hash], plan.ObjectsToDelete);
-        Assert.Equal(objectsBefore.Count - 1, store.ListObjects().Count);
-        Assert.True(File.Exists(_a.ObjectFile(day0Hash)));
-        Assert.True(File.Exists(_a.ObjectFile(_a.Manifest(ids[2]).Items.Single(i => i.Path == "shared.txt").Hash!)));
-        Assert.False(Directory.Exists(Path.Combine(_a.ArchiveRoot, "trash")));
+        Assert.Equal((true, 2, 1), (result.Executed, result.SnapshotsDeleted, result.ObjectsDeleted));
+        Assert.Equal([ids[2]], _w.Archive.ListCommittedSnapshotIds(job.Id));
+        Assert.Equal(objectsBefore - 1, objects.ListObjects().Count);
+        Assert.False(File.Exists(day1Object));
+        Assert.True(File.Exists(ObjectFile("job2", _w.Archive.ListCommittedSnapshotIds("job2").Single(), "copy.txt")));
+        Assert.True(File.Exists(ObjectFile(job.Id, ids[2], "shared.txt")));
+        Assert.False(Directory.Exists(_w.Paths.TrashDirectory));
     }
 
     [Fact]
     public void A_snapshot_with_unknown_references_aborts_the_plan()
     {
-        var now = new DateTime(2026, 2, 1, 0, 0, 0, DateTimeKind.Utc);
-        var candidates = new[]
-        {
-            new CommittedSnapshot("old", now.AddDays(-9), ["h1"]),
-            new CommittedSnapshot("new", now, ["h2"]),
-        };
-        StoredObject[] objects = [new("h1", 10), new("h2", 20)];
+        _w.Write("a.txt", "a");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request());
+        var first = s.Snapshots.CreateSnapshot(job.Id);
+        s.Snapshots.CreateSnapshot(job.Id);
+        File.AppendAllText(Path.Combine(_w.Paths.SnapshotDirectory(job.Id, first.SnapshotId), "manifest.json"), " ");
 
-        var unknownOther = RetentionPlanner.BuildPlan("job1", candidates, objects, RetentionPolicy.KeepLast(1), now,
-            [new CommittedSnapshot("damaged", DateTime.MinValue, null)]);
-        var keepAll = RetentionPlanner.BuildPlan("job1", candidates, objects, RetentionPolicy.KeepAll, now, []);
-        var invalid = RetentionPlanner.BuildPlan("job1", candidates, objects, RetentionPolicy.KeepLast(0), now, []);
+        var unknown = s.Retention.Run(job.Id, RetentionPolicy.KeepLast(1));
+        var keepAll = s.Retention.Run(job.Id, RetentionPolicy.KeepAll);
+        var invalid = s.Retention.Run(job.Id, RetentionPolicy.KeepLast(0));
 
-        Assert.True(unknownOther.Aborted);
-        Assert.Empty(unknownOther.SnapshotsToDelete);
-        Assert.Empty(unknownOther.ObjectsToDelete);
-        Assert.False(keepAll.Aborted);
-        Assert.Empty(keepAll.SnapshotsToDelete);
+        Assert.True(unknown.Aborted);
+        Assert.Equal(2, _w.Archive.ListCommittedSnapshotIds(job.Id).Count);
+        Assert.Equal((false, 0), (keepAll.Aborted, keepAll.SnapshotsDeleted));
         Assert.True(invalid.Aborted);
+    }
+
+    private sealed class TestClock : TimeProvider
+    {
+        public DateTimeOffset Now { get; set; } = new(2026, 1, 10, 12, 0, 0, TimeSpan.Zero);
+        public override DateTimeOffset GetUtcNow() => Now;
     }
 }

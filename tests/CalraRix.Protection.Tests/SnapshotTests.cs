@@ -1,8 +1,5 @@
 using CalraRix.Protection.Core.FileSystem;
-using CalraRix.Protection.Core.Jobs;
 using CalraRix.Protection.Core.Manifests;
-using CalraRix.Protection.Core.Restore;
-using CalraRix.Protection.Core.Scanning;
 using CalraRix.Protection.Core.Snapshots;
 using CalraRix.Protection.LocalStore;
 
@@ -10,104 +7,96 @@ namespace CalraRix.Protection.Tests;
 
 public sealed class SnapshotTests : IDisposable
 {
-    private readonly TestArchive _a = new();
+    private readonly GuardWorld _w = new();
 
-    public void Dispose() => _a.Dispose();
+    public void Dispose() => _w.Dispose();
+
+    private Dictionary<string, ManifestItem> Items(SnapshotResult result) =>
+        _w.Archive.ReadManifest(result.JobId, result.SnapshotId)!.Items.ToDictionary(i => i.Path);
 
     [Fact]
     public void Full_snapshot_commits_manifest_hash_and_shared_objects_and_honours_exclusions()
     {
-        _a.Write("a.txt", "same bytes");
-        _a.Write("sub/b.txt", "same bytes");
-        _a.Write("sub/deep/c.txt", "other");
-        _a.Write("skip.tmp", "temp");
-        _a.Write("cache/x.txt", "cached");
-        _a.Job = _a.Job with { Exclusions = [new ExclusionRule("*.tmp"), new ExclusionRule("cache")] };
+        _w.Write("a.txt", "same bytes");
+        _w.Write("sub/b.txt", "same bytes");
+        _w.Write("sub/deep/c.txt", "other");
+        _w.Write("skip.tmp", "temp");
+        _w.Write("cache/x.txt", "cached");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request() with { ExclusionPatterns = ["*.tmp", "cache"] });
 
-        var result = _a.Snapshot();
+        var result = s.Snapshots.CreateSnapshot(job.Id);
 
         Assert.True(result.IsCommitted);
-        Assert.Equal([result.SnapshotId], _a.Store.ListCommittedSnapshotIds("job1"));
-        Assert.True(ManifestIntegrity.HashMatches(_a.Store.ReadManifestBytes("job1", result.SnapshotId)!,
-            _a.Store.ReadManifestHash("job1", result.SnapshotId)!));
-        var manifest = _a.Manifest(result.SnapshotId);
-        Assert.Equal(["a.txt", "sub", "sub/b.txt", "sub/deep", "sub/deep/c.txt"], manifest.Items.Select(i => i.Path).Order());
-        var hashes = manifest.Items.Where(i => i.Type == ItemType.File).ToDictionary(i => i.Path, i => i.Hash!);
-        Assert.Equal(hashes["a.txt"], hashes["sub/b.txt"]);
+        Assert.Equal([result.SnapshotId], _w.Archive.ListCommittedSnapshotIds(job.Id));
+        Assert.True(ManifestIntegrity.HashMatches(_w.Archive.ReadManifestBytes(job.Id, result.SnapshotId)!,
+            _w.Archive.ReadManifestHash(job.Id, result.SnapshotId)!));
+        var items = Items(result);
+        Assert.Equal(["a.txt", "sub", "sub/b.txt", "sub/deep", "sub/deep/c.txt"], items.Keys.Order());
+        Assert.Equal(items["a.txt"].Hash, items["sub/b.txt"].Hash);
         Assert.Equal(3, result.Summary.Added);
-        Assert.Equal(2, new LocalRetentionStore(_a.ArchiveRoot).ListObjects().Count);
-        Assert.All(hashes.Values, h => Assert.True(File.Exists(_a.ObjectFile(h))));
+        Assert.Equal(2, new LocalRetentionStore(_w.ArchiveRoot).ListObjects().Count);
+        Assert.All(items.Values.Where(i => i.Type == ItemType.File), i => Assert.True(File.Exists(_w.Paths.ContentObjectFile(i.Hash!))));
     }
 
     [Fact]
     public void Incremental_snapshot_records_states_carries_unchanged_content_and_skips_a_file_changed_mid_read()
     {
-        _a.Write("a.txt", "one");
-        _a.Write("sub/b.txt", "kept");
-        _a.Write("sub/deep/c.txt", "gone soon");
-        var first = _a.Snapshot();
-        var firstItems = _a.Manifest(first.SnapshotId).Items.ToDictionary(i => i.Path);
+        _w.Write("a.txt", "one");
+        _w.Write("sub/b.txt", "kept");
+        _w.Write("sub/deep/c.txt", "gone soon");
+        var s = _w.Services(sourceReader: new ChangingReader(Path.Combine(_w.Source, "busy.txt")));
+        var job = s.Jobs.CreateJob(_w.Request());
+        var first = s.Snapshots.CreateSnapshot(job.Id);
 
-        _a.Write("a.txt", "one, changed");
-        _a.Write("new.txt", "new");
-        var busy = _a.Write("busy.txt", "busy");
-        File.Delete(Path.Combine(_a.Source, "sub", "deep", "c.txt"));
-        _a.SourceReader = new ChangingReader(busy);
+        _w.Write("a.txt", "one, changed");
+        _w.Write("new.txt", "new");
+        _w.Write("busy.txt", "busy");
+        File.Delete(Path.Combine(_w.Source, "sub", "deep", "c.txt"));
 
-        var second = _a.Snapshot(first.SnapshotId);
+        var second = s.Snapshots.CreateSnapshot(job.Id);
 
-        var items = _a.Manifest(second.SnapshotId).Items.ToDictionary(i => i.Path);
-        Assert.Equal(first.SnapshotId, _a.Manifest(second.SnapshotId).ParentSnapshotId);
+        var items = Items(second);
+        Assert.Equal(first.SnapshotId, second.ParentSnapshotId);
         Assert.Equal(ItemChangeState.Modified, items["a.txt"].State);
         Assert.Equal(ItemChangeState.Added, items["new.txt"].State);
         Assert.Equal(ItemChangeState.Unchanged, items["sub/b.txt"].State);
-        Assert.Equal(firstItems["sub/b.txt"].Hash, items["sub/b.txt"].Hash);
+        Assert.Equal(Items(first)["sub/b.txt"].Hash, items["sub/b.txt"].Hash);
         Assert.Equal(ItemChangeState.Deleted, items["sub/deep/c.txt"].State);
         Assert.False(items.ContainsKey("busy.txt"));
         Assert.Contains(second.Warnings, w => w.Path == "busy.txt" && w.Code == "changed-during-read");
-    }
-
-    [Fact]
-    public void Browse_lists_live_items_matching_the_filter()
-    {
-        _a.Write("sub/deep/c.txt", "c");
-        _a.Write("sub/deep/d.txt", "d");
-        _a.Write("top.txt", "t");
-        var first = _a.Snapshot();
-        File.Delete(Path.Combine(_a.Source, "sub", "deep", "d.txt"));
-        var second = _a.Snapshot(first.SnapshotId);
-
-        var entries = SnapshotBrowser.ListLiveItems(_a.Manifest(second.SnapshotId), "DEEP");
-
-        Assert.Equal(["sub/deep", "sub/deep/c.txt"], entries.Select(e => e.Path).Order());
+        // Browsing leaves the deleted file out.
+        Assert.Equal(["sub/deep"], s.Restore.Browse(job.Id, second.SnapshotId, "DEEP").Select(e => e.Path));
     }
 
     [Fact]
     public void Links_are_skipped_with_a_warning()
     {
-        _a.Write("real/f.txt", "f");
-        Directory.CreateSymbolicLink(Path.Combine(_a.Source, "linkdir"), Path.Combine(_a.Source, "real"));
-        File.CreateSymbolicLink(Path.Combine(_a.Source, "link.txt"), Path.Combine(_a.Source, "real", "f.txt"));
+        _w.Write("real/f.txt", "f");
+        Directory.CreateSymbolicLink(Path.Combine(_w.Source, "linkdir"), Path.Combine(_w.Source, "real"));
+        File.CreateSymbolicLink(Path.Combine(_w.Source, "link.txt"), Path.Combine(_w.Source, "real", "f.txt"));
+        var s = _w.Services();
 
-        var scan = new SourceScanner(new LocalScanFileSystem()).Scan(_a.Source, [], null, default);
+        var result = s.Snapshots.CreateSnapshot(s.Jobs.CreateJob(_w.Request()).Id);
 
-        Assert.Equal(["real", "real/f.txt"], scan.Items.Select(i => i.RelativePath).Order());
-        Assert.Equal(2, scan.Warnings.Count(w => w.Code == "reparse-skipped"));
+        Assert.Equal(["real", "real/f.txt"], Items(result).Keys.Order());
+        Assert.Equal(2, result.Warnings.Count(w => w.Code == "reparse-skipped"));
     }
 
     [Fact]
     public void An_unreadable_folder_carries_its_files_forward_instead_of_deleting_them()
     {
-        _a.Write("locked/f.txt", "f");
-        _a.Write("open.txt", "o");
-        var first = _a.Snapshot();
-        _a.ScanFileSystem = new FailingFolder(Path.Combine(_a.Source, "locked"));
+        _w.Write("locked/f.txt", "f");
+        _w.Write("open.txt", "o");
+        var s = _w.Services();
+        var job = s.Jobs.CreateJob(_w.Request());
+        s.Snapshots.CreateSnapshot(job.Id);
 
-        var second = _a.Snapshot(first.SnapshotId);
+        var second = _w.Services(scanFileSystem: new FailingFolder(Path.Combine(_w.Source, "locked"))).Snapshots.CreateSnapshot(job.Id);
 
         Assert.False(second.IsSourceComplete);
         Assert.Contains(second.Warnings, w => w.Path == "locked");
-        var item = _a.Manifest(second.SnapshotId).Items.Single(i => i.Path == "locked/f.txt");
+        var item = Items(second)["locked/f.txt"];
         Assert.Equal(ItemChangeState.Unchanged, item.State);
         Assert.NotNull(item.Hash);
     }
