@@ -1,5 +1,4 @@
 using CalraRix.Protection.Core.Jobs;
-using CalraRix.Protection.Core.Manifests;
 using CalraRix.Protection.Core.Serialization;
 using CalraRix.Protection.Core.Snapshots;
 using CalraRix.Protection.Core.Storage;
@@ -96,17 +95,7 @@ public sealed class LocalArchiveCatalog : IArchiveCatalog
                 UpsertJob(CatalogMapping.ToJob(descriptor));
                 foreach (var snapshotId in archive.ListCommittedSnapshotIds(jobId))
                 {
-                    // A damaged manifest leaves its snapshot out of the catalog instead of failing the rebuild.
-                    SnapshotManifest? manifest;
-                    try
-                    {
-                        manifest = archive.ReadManifest(jobId, snapshotId);
-                    }
-                    catch (System.Text.Json.JsonException)
-                    {
-                        continue;
-                    }
-
+                    var manifest = archive.ReadManifest(jobId, snapshotId);
                     if (manifest is not null)
                     {
                         UpsertSnapshot(CatalogMapping.ToSnapshot(manifest, jobId, snapshotId));

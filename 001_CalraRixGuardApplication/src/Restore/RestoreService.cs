@@ -78,7 +78,7 @@ public sealed class RestoreService
     {
         using var _ = _archiveLock.AcquireRead();
         return RestorePlanBuilder.Build(ReadManifest(jobId, snapshotId, allowUntrustedManifest), selection,
-            targetFolder, collisionPolicy, _content, _target);
+            targetFolder, collisionPolicy, _content);
     }
 
     public RestoreResult Execute(RestorePlan plan, string jobId, IProgress<RestoreProgress>? progress = null, CancellationToken cancellationToken = default)

@@ -20,13 +20,13 @@ public sealed class RestoreExecutor
     private readonly TimeProvider _timeProvider;
 
     public RestoreExecutor(IContentReader content, IRestoreTarget target, IRestoreLogWriter log,
-        IIdGenerator? idGenerator = null, TimeProvider? timeProvider = null)
+        TimeProvider? timeProvider = null)
     {
         _content = content ?? throw new ArgumentNullException(nameof(content));
         _target = target ?? throw new ArgumentNullException(nameof(target));
         _log = log ?? throw new ArgumentNullException(nameof(log));
         _timeProvider = timeProvider ?? TimeProvider.System;
-        _idGenerator = idGenerator ?? new UlidIdGenerator(_timeProvider);
+        _idGenerator = new UlidIdGenerator(_timeProvider);
     }
 
     public RestoreResult Execute(RestorePlan plan, string jobId, IProgress<RestoreProgress>? progress = null,

@@ -1,4 +1,3 @@
-using CalraRix.Protection.Core.FileSystem;
 using CalraRix.Protection.Core.Manifests;
 using CalraRix.Protection.Core.Paths;
 using CalraRix.Protection.Core.Snapshots;
@@ -18,8 +17,7 @@ public static class RestorePlanBuilder
         IReadOnlyList<string> selection,
         string targetFolder,
         CollisionPolicy collisionPolicy,
-        IContentReader content,
-        IRestoreTarget target)
+        IContentReader content)
     {
         var root = Path.GetFullPath(targetFolder);
         var selected = selection.Select(RelativePath.Normalize).ToList();
