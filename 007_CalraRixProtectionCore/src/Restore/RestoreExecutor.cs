@@ -37,6 +37,8 @@ public sealed class RestoreExecutor
         var collisions = new List<string>();
         var missing = new List<string>(plan.MissingContent);
         var corrupt = new List<string>();
+        // Files the plan already found without content count as failed, so the result covers the
+        // whole selection.
         int restored = 0, skipped = 0, failed = plan.MissingContent.Count, done = 0;
 
         RestoreResult Finish(RestoreStatus status)
@@ -84,6 +86,8 @@ public sealed class RestoreExecutor
             foreach (var item in plan.Items)
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                // Content can go between planning and this run; it is reported like content the plan
+                // found missing.
                 if (!_content.Exists(item.Hash))
                 {
                     missing.Add(item.RelativePath);
@@ -91,6 +95,8 @@ public sealed class RestoreExecutor
                 }
                 else
                 {
+                    // The target folder is passed so the target can refuse a folder that leads out of it
+                    // through a link already on disk.
                     _target.EnsureDirectory(Path.GetDirectoryName(item.DestinationPath)!, plan.TargetFolder);
                     var destination = item.DestinationPath;
                     var write = true;

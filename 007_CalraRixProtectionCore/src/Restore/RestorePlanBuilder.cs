@@ -5,6 +5,11 @@ using CalraRix.Protection.Core.Storage;
 
 namespace CalraRix.Protection.Core.Restore;
 
+/// <summary>
+/// Turns a snapshot manifest and a selection into a <see cref="RestorePlan"/>: the destination of
+/// each file and folder under the target folder, and the files whose content the archive no longer
+/// holds. Nothing is written.
+/// </summary>
 public static class RestorePlanBuilder
 {
     /// <summary>
@@ -32,6 +37,8 @@ public static class RestorePlanBuilder
                 continue;
             }
 
+            // The manifest is read from disk, so a ".." in one of its paths is checked here rather
+            // than trusted.
             var destination = Path.GetFullPath(Path.Combine(root, item.Path.Replace('/', Path.DirectorySeparatorChar)));
             if (!PathNesting.IsInside(destination, root))
             {
@@ -44,6 +51,8 @@ public static class RestorePlanBuilder
                 continue;
             }
 
+            // Missing content is listed instead of refusing the plan, so the rest of the selection
+            // can still be restored.
             if (item.Hash is null || !content.Exists(item.Hash))
             {
                 missing.Add(item.Path);
@@ -76,6 +85,7 @@ public static class RestorePlanBuilder
             return true;
         }
 
+        // A selected folder takes everything below it; the '/' check keeps "sub" from taking "subway".
         foreach (var entry in selected)
         {
             if (path.Equals(entry, StringComparison.OrdinalIgnoreCase)

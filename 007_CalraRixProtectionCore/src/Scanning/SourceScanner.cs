@@ -46,9 +46,11 @@ public sealed class SourceScanner
                 continue;
             }
 
+            // Ordinal order, so one tree gives the same item order whatever order the file system lists in.
             foreach (var entry in listing.Entries.OrderBy(e => e.Name, StringComparer.Ordinal))
             {
                 var relative = directoryRelative.Length == 0 ? entry.Name : directoryRelative + "/" + entry.Name;
+                // Exclusions come first, so an excluded item never raises a warning.
                 if (IsExcluded(patterns, entry.Name, relative))
                 {
                     continue;
@@ -61,6 +63,7 @@ public sealed class SourceScanner
                     continue;
                 }
 
+                // A link can lead out of the source root or back into it, so it is never followed.
                 if (entry.IsReparsePoint)
                 {
                     warnings.Add(Warning(relative, ScanIssue.ReparseSkipped, "Links and junctions are not followed; skipped."));
@@ -94,6 +97,7 @@ public sealed class SourceScanner
 
     private static bool IsExcluded(List<string> patterns, string name, string relativePath)
     {
+        // A pattern with a '/' names a place in the tree; one without matches a name at any depth.
         foreach (var pattern in patterns)
         {
             var candidate = pattern.Contains('/') ? relativePath : name;
