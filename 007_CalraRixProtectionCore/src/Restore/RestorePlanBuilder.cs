@@ -1,4 +1,3 @@
-using CalraRix.Protection.Core.FileSystem;
 using CalraRix.Protection.Core.Manifests;
 using CalraRix.Protection.Core.Paths;
 using CalraRix.Protection.Core.Snapshots;
@@ -6,6 +5,11 @@ using CalraRix.Protection.Core.Storage;
 
 namespace CalraRix.Protection.Core.Restore;
 
+/// <summary>
+/// Turns a snapshot manifest and a selection into a <see cref="RestorePlan"/>: the destination of
+/// each file and folder under the target folder, and the files whose content the archive no longer
+/// holds. Nothing is written.
+/// </summary>
 public static class RestorePlanBuilder
 {
     /// <summary>
@@ -18,8 +22,7 @@ public static class RestorePlanBuilder
         IReadOnlyList<string> selection,
         string targetFolder,
         CollisionPolicy collisionPolicy,
-        IContentReader content,
-        IRestoreTarget target)
+        IContentReader content)
     {
         var root = Path.GetFullPath(targetFolder);
         var selected = selection.Select(RelativePath.Normalize).ToList();
@@ -34,6 +37,8 @@ public static class RestorePlanBuilder
                 continue;
             }
 
+            // The manifest is read from disk, so a ".." in one of its paths is checked here rather
+            // than trusted.
             var destination = Path.GetFullPath(Path.Combine(root, item.Path.Replace('/', Path.DirectorySeparatorChar)));
             if (!PathNesting.IsInside(destination, root))
             {
@@ -46,6 +51,8 @@ public static class RestorePlanBuilder
                 continue;
             }
 
+            // Missing content is listed instead of refusing the plan, so the rest of the selection
+            // can still be restored.
             if (item.Hash is null || !content.Exists(item.Hash))
             {
                 missing.Add(item.Path);
@@ -78,6 +85,7 @@ public static class RestorePlanBuilder
             return true;
         }
 
+        // A selected folder takes everything below it; the '/' check keeps "sub" from taking "subway".
         foreach (var entry in selected)
         {
             if (path.Equals(entry, StringComparison.OrdinalIgnoreCase)
