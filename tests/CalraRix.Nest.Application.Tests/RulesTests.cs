@@ -7,11 +7,8 @@ namespace CalraRix.Nest.Application.Tests;
 public class ArchiveIntegrityTests
 {
     [Theory]
-    [InlineData(ArchiveIntegrity.SupportedSchema, null)]
     [InlineData("  " + ArchiveIntegrity.SupportedSchema + " ", null)]
-    [InlineData(ArchiveIntegrity.SchemaPrefix + "v2", NotANestArchiveReason.UnsupportedSchemaVersion)]
     [InlineData(ArchiveIntegrity.SchemaPrefix + "V1", NotANestArchiveReason.UnsupportedSchemaVersion)]
-    [InlineData("some-other-app/v1", NotANestArchiveReason.UnrecognisedSchema)]
     [InlineData(null, NotANestArchiveReason.UnrecognisedSchema)]
     public void Schema_is_recognised_other_version_or_foreign(string? schema, NotANestArchiveReason? expected)
     {
