@@ -58,6 +58,7 @@ public sealed class OcrTests : IDisposable
         Assert.Equal((TextExtractionStatus.Complete, OcrStatus.NotRequired), (pdf.TextExtractionStatus, pdf.OcrStatus));
         Assert.Equal(pdf.Id, Assert.Single(await nest.Search.ExecuteAsync("harvest")).Document.Id);
         Assert.Equal(TextExtractionStatus.Failed, broken.TextExtractionStatus);
+        Assert.Equal((true, false), ((await nest.Documents.GetAsync(pdf.Id))!.HasExtractableText, (await nest.Documents.GetAsync(broken.Id))!.HasExtractableText));
     }
 
     [Fact]

@@ -28,13 +28,13 @@ public sealed class NestJobTests : IDisposable
         var txtPath = _temp.Txt("ACME invoice.txt", "Garden services, total 420 EUR.");
 
         var txt = (await nest.Import.ExecuteAsync(txtPath)).Document;
-        var docx = (await nest.Import.ExecuteAsync(_temp.Docx("Rental contract.docx", "Rental", "The tenant keeps the garden tidy."))).Document;
+        var docx = (await nest.Import.ExecuteAsync(_temp.Docx("Rental contract.docx", "Rental", "The tenant\tkeeps the garden tidy."))).Document;
 
         Assert.True(File.Exists(nest.Storage.ResolveAbsolutePath(txt.StoredRelativePath)));
         Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(txtPath))).ToLowerInvariant(), txt.ContentHash);
         Assert.Equal((DocumentCategory.Invoice, DocumentCategory.Contract), (txt.Metadata.Category, docx.Metadata.Category));
         Assert.Equal(TextExtractionStatus.Complete, docx.TextExtractionStatus);
-        Assert.Contains("tenant keeps", await nest.Documents.GetExtractedTextAsync(docx.Id));
+        Assert.Contains("tenant\tkeeps", await nest.Documents.GetExtractedTextAsync(docx.Id));
         Assert.Equal(2, (await nest.Search.ExecuteAsync("garden")).Count);
         Assert.True(nest.Thumbnails.Exists(txt.Id) && nest.Thumbnails.Exists(docx.Id));
 

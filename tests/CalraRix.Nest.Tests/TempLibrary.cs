@@ -35,7 +35,7 @@ public sealed class TempLibrary : IDisposable
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         using var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open());
         writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" +
-            string.Concat(paragraphs.Select(p => $"<w:p><w:r><w:t>{SecurityElement.Escape(p)}</w:t></w:r></w:p>")) +
+            string.Concat(paragraphs.Select(p => $"<w:p><w:r><w:t>{SecurityElement.Escape(p).Replace("\t", "</w:t><w:tab/><w:t>")}</w:t></w:r></w:p>")) +
             "</w:body></w:document>");
         return path;
     }

@@ -99,7 +99,17 @@ public sealed class RelinkDocumentFileUseCase
         await using (var src = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
         await using (var dst = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
-            await src.CopyToAsync(dst, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await src.CopyToAsync(dst, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A partial copy is removed, or later relinks would report it as already present.
+                await dst.DisposeAsync().ConfigureAwait(false);
+                File.Delete(target);
+                throw;
+            }
         }
 
         return RelinkOutcome.Relinked;

@@ -152,7 +152,7 @@ public sealed class ImportDocumentUseCase
                 TagState: ImportStatus.Finalized,
                 TextExtractionStatus: extraction.Status,
                 OcrStatus: ocrStatus,
-                HasExtractableText: true,
+                HasExtractableText: extraction.Status == TextExtractionStatus.Complete && !string.IsNullOrWhiteSpace(extraction.Text),
                 IsArchived: false);
 
             await _repository.AddAsync(record, cancellationToken).ConfigureAwait(false);

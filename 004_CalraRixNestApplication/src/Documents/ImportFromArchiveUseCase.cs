@@ -34,6 +34,8 @@ public sealed class ImportFromArchiveUseCase
 
     private readonly INestLibrary _library;
     private readonly IDocumentRepository _repository;
+    private readonly IDocumentStorage _storage;
+    private readonly IThumbnailStore _thumbnailStore;
     private readonly IImportArchiveFactory _archiveFactory;
     private readonly ImportDocumentUseCase _importUseCase;
     private readonly UpdateDocumentMetadataUseCase _updateMetadataUseCase;
@@ -42,6 +44,8 @@ public sealed class ImportFromArchiveUseCase
     public ImportFromArchiveUseCase(
         INestLibrary library,
         IDocumentRepository repository,
+        IDocumentStorage storage,
+        IThumbnailStore thumbnailStore,
         IImportArchiveFactory archiveFactory,
         ImportDocumentUseCase importUseCase,
         UpdateDocumentMetadataUseCase updateMetadataUseCase,
@@ -49,6 +53,8 @@ public sealed class ImportFromArchiveUseCase
     {
         _library = library ?? throw new ArgumentNullException(nameof(library));
         _repository = repository ?? throw new ArgumentNullException(nameof(repository));
+        _storage = storage ?? throw new ArgumentNullException(nameof(storage));
+        _thumbnailStore = thumbnailStore ?? throw new ArgumentNullException(nameof(thumbnailStore));
         _archiveFactory = archiveFactory ?? throw new ArgumentNullException(nameof(archiveFactory));
         _importUseCase = importUseCase ?? throw new ArgumentNullException(nameof(importUseCase));
         _updateMetadataUseCase = updateMetadataUseCase ?? throw new ArgumentNullException(nameof(updateMetadataUseCase));
@@ -192,11 +198,12 @@ public sealed class ImportFromArchiveUseCase
                 // ── 4. New content: commit, persist metadata, index. ──
                 // (Any failure in the actual import itself still maps to /Library/Failed,
                 // not to a crash.)
+                ImportDocumentResult? result = null;
                 try
                 {
                     // The import derives the stored file name from tempPath, which is why the temp
                     // file carries the sanitized display name.
-                    ImportDocumentResult result = await _importUseCase
+                    result = await _importUseCase
                         .ExecuteAsync(tempPath, cancellationToken)
                         .ConfigureAwait(false);
 
@@ -215,6 +222,15 @@ public sealed class ImportFromArchiveUseCase
                 }
                 catch
                 {
+                    // A document whose metadata could not be applied is taken out again, so the
+                    // copy in Failed is not seen as a duplicate when it is imported later.
+                    if (result is not null)
+                    {
+                        await _repository.DeleteAsync(result.Document.Id, CancellationToken.None).ConfigureAwait(false);
+                        await _storage.DeleteAsync(result.Document.StoredRelativePath, CancellationToken.None).ConfigureAwait(false);
+                        await _thumbnailStore.DeleteAsync(result.Document.Id, CancellationToken.None).ConfigureAwait(false);
+                    }
+
                     // If this move throws, the outer catch retries it once and does the counting.
                     await MoveToFolderAsync(tempPath, _library.FailedPath, entry.OriginalFileName).ConfigureAwait(false);
                     failedFolderUsed = true;

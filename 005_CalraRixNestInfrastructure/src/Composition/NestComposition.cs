@@ -154,7 +154,7 @@ public sealed class NestComposition : IDisposable
             Collections = collections,
             Import = import,
             ImportFromArchive = new ImportFromArchiveUseCase(
-                library, documents, new ZipImportArchiveFactory(), import, updateMetadata, accessPolicy),
+                library, documents, storage, thumbnails, new ZipImportArchiveFactory(), import, updateMetadata, accessPolicy),
             UpdateMetadata = updateMetadata,
             SetPinned = new SetDocumentPinnedUseCase(documents, accessPolicy),
             Delete = new DeleteDocumentUseCase(library, documents, storage, thumbnails, searchIndex, accessPolicy),

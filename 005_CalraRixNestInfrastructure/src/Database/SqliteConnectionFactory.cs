@@ -78,8 +78,16 @@ public sealed class SqliteConnectionFactory
     public SqliteConnection Open()
     {
         SqliteConnection connection = new(ConnectionString);
-        connection.Open();
-        ApplyConnectionPragmas(connection);
+        try
+        {
+            connection.Open();
+            ApplyConnectionPragmas(connection);
+        }
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
         return connection;
     }
 
@@ -89,8 +97,16 @@ public sealed class SqliteConnectionFactory
     public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken = default)
     {
         SqliteConnection connection = new(ConnectionString);
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await ApplyConnectionPragmasAsync(connection, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+            await ApplyConnectionPragmasAsync(connection, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         return connection;
     }
 

@@ -158,8 +158,12 @@ internal static class DocxTextReader
         using var reader = XmlReader.Create(xmlStream, settings);
         var sb = new StringBuilder();
 
-        while (await reader.ReadAsync().ConfigureAwait(false))
+        // Set after a text element is read, since that read already leaves the reader on the next
+        // node.
+        var onNextNode = false;
+        while (onNextNode || await reader.ReadAsync().ConfigureAwait(false))
         {
+            onNextNode = false;
             cancellationToken.ThrowIfCancellationRequested();
 
             // Defensive cap: once the accumulated text far exceeds any
@@ -178,10 +182,8 @@ internal static class DocxTextReader
                     {
                         break;
                     }
-                    // ReadElementContentAsStringAsync already moves past the end tag, so the
-                    // loop's next ReadAsync may skip a sibling node directly after the text
-                    // element.
                     sb.Append(await reader.ReadElementContentAsStringAsync().ConfigureAwait(false));
+                    onNextNode = true;
                     break;
                 case XmlNodeType.Element when reader.LocalName == "br" || reader.LocalName == "cr":
                     sb.Append('\n');

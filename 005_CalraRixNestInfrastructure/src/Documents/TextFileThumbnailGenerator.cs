@@ -130,9 +130,10 @@ public sealed class TextFileThumbnailGenerator : IThumbnailGenerator
         ];
         foreach (var name in candidates)
         {
-            // A null result moves on to the next name; the Default typeface is the final fallback.
+            // The lookup answers an absent family with a fallback typeface, so only a typeface
+            // of the asked family is taken; the Default typeface is the final fallback.
             var tf = SKTypeface.FromFamilyName(name);
-            if (tf is not null)
+            if (tf is not null && string.Equals(tf.FamilyName, name, StringComparison.OrdinalIgnoreCase))
                 return tf;
         }
         return SKTypeface.Default;

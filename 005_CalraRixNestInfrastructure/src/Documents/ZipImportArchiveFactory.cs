@@ -16,7 +16,16 @@ public sealed class ZipImportArchiveFactory : IImportArchiveFactory
         cancellationToken.ThrowIfCancellationRequested();
 
         var stream = new FileStream(archiveFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var zip = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: false);
+        ZipArchive zip;
+        try
+        {
+            zip = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: false);
+        }
+        catch
+        {
+            stream.Dispose();
+            throw;
+        }
         return Task.FromResult<IImportArchive>(new ZipImportArchive(zip));
     }
 }

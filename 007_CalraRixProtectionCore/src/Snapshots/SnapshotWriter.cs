@@ -50,6 +50,7 @@ public sealed class SnapshotWriter
         var items = new List<ManifestItem>();
         var warnings = new List<ProtectionWarning>(changes.Warnings);
         long bytesAdded = 0;
+        long bytesProcessed = 0;
         int skipped = 0;
 
         // Directories first (dirs carried forward unchanged keep their recorded state).
@@ -165,11 +166,12 @@ public sealed class SnapshotWriter
 
             // Skipped files leave done unchanged, so FilesProcessed can end below FilesTotal.
             done++;
+            bytesProcessed += observedState.Size;
             progress?.Report(new SnapshotProgress
             {
                 FilesProcessed = done,
                 FilesTotal = total,
-                BytesProcessed = bytesAdded,
+                BytesProcessed = bytesProcessed,
                 CurrentPath = file.RelativePath
             });
         }
