@@ -1,3 +1,4 @@
+using CalraRix.Protection.Core;
 using CalraRix.Protection.Core.Serialization;
 using CalraRix.Protection.Core.Storage;
 
@@ -13,7 +14,7 @@ public sealed class LocalSnapshotStore : ISnapshotStore
     public LocalSnapshotStore(
         string archiveRoot,
         string createdBy = "CalraRix.Protection",
-        string createdByVersion = "1.0.0",
+        string createdByVersion = ProtectionEngine.Version,
         IArchiveLock? archiveLock = null)
     {
         _paths = new LocalArchivePaths(archiveRoot);
@@ -107,8 +108,8 @@ public sealed class LocalSnapshotStore : ISnapshotStore
         {
             var descriptor = new ArchiveDescriptor
             {
-                Format = "calrarix.protection.archive",
-                ArchiveFormatVersion = 1,
+                Format = ArchiveFormat.FormatName,
+                ArchiveFormatVersion = ArchiveFormat.ArchiveFormatVersion,
                 ArchiveId = Guid.NewGuid().ToString(),
                 CreatedBy = _createdBy,
                 CreatedByVersion = _createdByVersion,

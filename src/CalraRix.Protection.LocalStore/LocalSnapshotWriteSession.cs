@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Security.Cryptography;
+using CalraRix.Protection.Core;
 using CalraRix.Protection.Core.Hashing;
 using CalraRix.Protection.Core.Manifests;
 using CalraRix.Protection.Core.Serialization;
@@ -125,7 +126,7 @@ public sealed class LocalSnapshotWriteSession : ISnapshotWriteSession
         // The digest is taken over the exact bytes written to manifest.json, so re-hashing that
         // file on disk must reproduce it.
         var manifestHash = Convert.ToHexStringLower(SHA256.HashData(manifestBytes));
-        var hashFile = new ManifestHashFile { Algorithm = "sha-256", Digest = manifestHash };
+        var hashFile = new ManifestHashFile { Algorithm = ArchiveFormat.HashAlgorithm, Digest = manifestHash };
         File.WriteAllBytes(
             Path.Combine(_workspace, "manifest.hash"), ArchiveJson.SerializeToUtf8Bytes(hashFile));
 
