@@ -19,7 +19,6 @@ public sealed class LocalRestoreLogWriter : IRestoreLogWriter
     {
         var directory = _paths.RestoreLogDirectory(jobId);
         Directory.CreateDirectory(directory);
-        var bytes = ArchiveJson.SerializeToUtf8Bytes(entry);
-        File.WriteAllBytes(Path.Combine(directory, entry.RestoreId + ".json"), bytes);
+        File.WriteAllBytes(Path.Combine(directory, entry.RestoreId + ".json"), ArchiveJson.SerializeToUtf8Bytes(entry));
     }
 }
