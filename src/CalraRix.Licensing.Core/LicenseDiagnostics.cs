@@ -12,7 +12,7 @@ public static class LicenseDiagnostics
         if (result.IsAccepted)
         {
             // ExecuteAsync only accepts with a non-null payload.
-            LoggerExtensions.LogInformation(logger, "License import succeeded (licenseId {LicenseId}).", result.Payload!.LicenseId);
+            logger.LogInformation("License import succeeded (licenseId {LicenseId}).", result.Payload!.LicenseId);
             return;
         }
 
@@ -31,10 +31,10 @@ public static class LicenseDiagnostics
         switch (state.Status)
         {
             case LicenseStatus.Licensed:
-                LoggerExtensions.LogInformation(logger, "License active (licenseId {LicenseId}).", state.License!.LicenseId);
+                logger.LogInformation("License active (licenseId {LicenseId}).", state.License!.LicenseId);
                 break;
             case LicenseStatus.TrialTimeInconsistent:
-                LoggerExtensions.LogWarning(logger, "Trial clock inconsistency detected (possible clock rollback).");
+                logger.LogWarning("Trial clock inconsistency detected (possible clock rollback).");
                 break;
         }
     }
@@ -45,13 +45,13 @@ public static class LicenseDiagnostics
         // never does.
         if (failure.LicenseId is { } lid)
         {
-            LoggerExtensions.LogWarning(logger, "{Prefix}: {Reason} (licenseId {LicenseId}).",
+            logger.LogWarning("{Prefix}: {Reason} (licenseId {LicenseId}).",
                 prefix,
                 failure.Reason,
                 lid);
             return;
         }
 
-        LoggerExtensions.LogWarning(logger, "{Prefix}: {Reason}.", prefix, failure.Reason);
+        logger.LogWarning("{Prefix}: {Reason}.", prefix, failure.Reason);
     }
 }
