@@ -15,5 +15,5 @@ public sealed record StoredLicense(
     /// <summary>
     /// A stored license with no payload, no failure and no raw token.
     /// </summary>
-    public static readonly StoredLicense None = new((LicensePayload?)null, (LicenseValidationFailure?)null, (string?)null);
+    public static readonly StoredLicense None = new(null, null, null);
 }
