@@ -1,3 +1,4 @@
+using CalraRix.Licensing.Core;
 using Microsoft.Data.Sqlite;
 
 namespace CalraRix.Licensing.Infrastructure.Sqlite;
@@ -5,17 +6,17 @@ namespace CalraRix.Licensing.Infrastructure.Sqlite;
 /// <summary>
 /// Opens the application SQLite database, creates the app_state table if needed, and exposes key/value helpers for app metadata.
 /// </summary>
-public sealed class AppStateStore : CalraRix.Licensing.Core.IAppStateStore, System.IDisposable
+public sealed class AppStateStore : IAppStateStore, IDisposable
 {
-    private readonly Microsoft.Data.Sqlite.SqliteConnection _connection;
+    private readonly SqliteConnection _connection;
 
     public AppStateStore(string databaseFilePath)
     {
-        System.ArgumentException.ThrowIfNullOrWhiteSpace(databaseFilePath);
+        ArgumentException.ThrowIfNullOrWhiteSpace(databaseFilePath);
         // GetFullPath first so a bare file name still yields a directory; without it
         // GetDirectoryName returns an empty string and CreateDirectory throws.
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(databaseFilePath))!);
-        _connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={databaseFilePath}");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databaseFilePath))!);
+        _connection = new SqliteConnection($"Data Source={databaseFilePath}");
         // The connection stays open for the store's lifetime and is shared by every command; it
         // closes only in Dispose.
         _connection.Open();
@@ -31,7 +32,7 @@ public sealed class AppStateStore : CalraRix.Licensing.Core.IAppStateStore, Syst
         command.ExecuteNonQuery();
     }
 
-    public async System.Threading.Tasks.Task<string?> GetAsync(string key, System.Threading.CancellationToken cancellationToken = default)
+    public async Task<string?> GetAsync(string key, CancellationToken cancellationToken = default)
     {
         await using var command = _connection.CreateCommand();
         command.CommandText = "SELECT value FROM app_state WHERE key = $key;";
@@ -41,7 +42,7 @@ public sealed class AppStateStore : CalraRix.Licensing.Core.IAppStateStore, Syst
         return result as string;
     }
 
-    public async System.Threading.Tasks.Task SetAsync(string key, string value, System.Threading.CancellationToken cancellationToken = default)
+    public async Task SetAsync(string key, string value, CancellationToken cancellationToken = default)
     {
         await using var command = _connection.CreateCommand();
         // Upsert: a second write to the same key replaces the value instead of failing on the
