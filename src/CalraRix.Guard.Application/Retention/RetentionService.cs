@@ -149,10 +149,10 @@ public sealed class RetentionService
     {
         // A fallback has a minimum creation time and a null hash list; what the planner does with
         // such a snapshot decides whether objects survive.
-        var fallback = new CommittedSnapshot(snapshotId, DateTime.MinValue, (IReadOnlyList<string>?)null);
+        var fallback = new CommittedSnapshot(snapshotId, DateTime.MinValue, null);
 
         byte[]? manifestBytes;
-        CalraRix.Protection.Core.Storage.ManifestHashFile hashFile;
+        ManifestHashFile hashFile;
         try
         {
             manifestBytes = _archive.ReadManifestBytes(jobId, snapshotId);
