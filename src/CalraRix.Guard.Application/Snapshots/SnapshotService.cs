@@ -75,7 +75,7 @@ public sealed class SnapshotService
         // same parent and write competing snapshots.
         using var archiveLockScope = _archiveLock.Acquire();
 
-        // 1. Durable archive job descriptor: the job must exist there and in the job service.
+        // Durable archive job descriptor: the job must exist there and in the job service.
         if (_archive.ReadJobDescriptor(jobId) is null)
         {
             throw new SnapshotJobNotFoundException(jobId);
