@@ -22,7 +22,7 @@ public sealed class SnapshotNotFoundException : Exception
 public sealed class ManifestIntegrityException : Exception
 {
     public ManifestIntegrityException(string jobId, string snapshotId)
-        : base($"The manifest for snapshot '{snapshotId}' (job '{jobId}') failed its integrity check (entry.metadata.ghash) and was not read.")
+        : base($"The manifest for snapshot '{snapshotId}' (job '{jobId}') failed its integrity check (manifest.hash) and was not read.")
     {
         JobId = jobId;
         SnapshotId = snapshotId;
