@@ -4,9 +4,9 @@ using CalraRix.Protection.Core.Snapshots;
 namespace CalraRix.Protection.Core.Scanning;
 
 /// <summary>
-/// Classifies a current source scan against an existing snapshot (<c>REQ-01</c>, US-03, US-04). A file is
-/// unchanged when size and modification time both match (<c>AC-04</c>); otherwise it is modified.
-/// Deletions are detected from the previous manifest and tombstoned in the next one (<c>REQ-04</c>).
+/// Classifies a current source scan against an existing snapshot. A file is
+/// unchanged when size and modification time both match; otherwise it is modified.
+/// Deletions are detected from the previous manifest and tombstoned in the next one.
 /// Pure function over manifests — no source I/O.
 /// </summary>
 public static class ChangeDetector
@@ -74,7 +74,7 @@ public static class ChangeDetector
                 // marks the file Modified.
                 if (prev.Size == item.Size && prev.LastWriteUtc == item.LastWriteUtc)
                 {
-                    // AC-04: size+mtime identical -> unchanged; carry the recorded hash forward.
+                    // Size+mtime identical -> unchanged; carry the recorded hash forward.
                     unchanged.Add(FileItem(item, ItemChangeState.Unchanged, prev.Hash, prev));
                 }
                 else
@@ -92,7 +92,7 @@ public static class ChangeDetector
             }
         }
 
-        // REQ-04: everything that existed before and no longer does is recorded as deleted, unless its
+        // Everything that existed before and no longer does is recorded as deleted, unless its
         // parent directory could not be enumerated this scan — then it is carried forward (unchanged)
         // instead: a transient enumeration failure must not produce a "deletion" that would lose the file
         // from the backup.

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace CalraRix.Protection.Core.Serialization;
 
 /// <summary>
-/// Canonical JSON serialization for archive documents and job columns (CD-02, REQ-06). camelCase names,
+/// Canonical JSON serialization for archive documents and job columns. camelCase names,
 /// enums as camelCase strings, null properties omitted. The same options apply everywhere a document crosses
 /// the disk/database boundary.
 /// </summary>

@@ -41,9 +41,9 @@ public sealed record ChangeSummary
 /// What the change planner decided about an incremental snapshot: four buckets
 /// of exactly the indexed inventory, the warnings the scan already found, and
 /// the summary counts. This is computed <em>without reading source bytes</em>
-/// — Stage 11 is decided from hashes and the fast source signature alone, and
+/// — it is decided from hashes and the fast source signature alone, and
 /// every source byte is read exactly once, while writing the new objects
-/// (ADR-002). That read-once rule is what keeps the planner safe against a
+/// That read-once rule is what keeps the planner safe against a
 /// file changing between this step and the writer's reads: the writer
 /// re-derives its own decision from the same signature, never from this plan.
 ///
@@ -82,8 +82,8 @@ public sealed record ChangeSet
     /// indexed inventory, and that inventory carries deleted paths too — so
     /// nothing has to be inferred from a path that is neither on disk nor in
     /// the index. It stops being true when a limited (smart/opportunistic)
-    /// backup scan lands, and until then it lets the nightly policy —
-    /// ADR-018 §7.4 — trust "incomplete" to mean an interrupted scan, never
+    /// backup scan lands, and until then it lets the nightly policy
+    /// trust "incomplete" to mean an interrupted scan, never
     /// "this job backs up a subset by design".
     /// </summary>
     public bool IsSourceComplete { get; init; } = true;

@@ -4,22 +4,22 @@ namespace CalraRix.Protection.Core.Snapshots;
 
 /// <summary>
 /// A persisted snapshot catalog entry — one row in the
-/// <c>snapshot_catalog</c> table of the index (ARCHITECTURE.md), carrying
-/// the data ADR-007 needs and that nothing else holds: lineage (which
+/// <c>snapshot_catalog</c> table of the index, carrying
+/// the data that nothing else holds: lineage (which
 /// snapshot an incremental one is a delta against), when it was taken, and
 /// its status. Everything goes through
 /// <see cref="Indexing.ProtectionIndex.GetSnapshotsForJobAsync"/> and
 /// <see cref="Indexing.ProtectionIndex.RefreshSnapshotCatalogAsync"/> — no
 /// caller ever reads SQL.
 ///
-/// No <c>CatalogKey</c> here (ADR-015 §2): that column is a UTC-seconds-truncated
+/// No <c>CatalogKey</c> here: that column is a UTC-seconds-truncated
 /// stand-in for "is this one afternoon's snapshot" that the removed verification
 /// scheduler was reading, and nothing else ever consumed it. What took
 /// yesterday's snapshot off the catalog is never "how many seconds thick is its
 /// creation timestamp," it is the calendar day <see cref="CreatedUtc"/> names.
 ///
 /// <see cref="IsRestorePoint"/> is a computed fact about <see cref="Status"/>,
-/// not configuration (ADR-007 §"Failed and catalog-dirty"): a failed or
+/// not configuration: a failed or
 /// catalog-dirty snapshot still records its manifest and
 /// <c>backup_base_hash</c>, because the incremental planner and verification
 /// need that lineage even when the snapshot is unusable as a restore point.
@@ -37,7 +37,7 @@ public sealed record Snapshot
     /// <summary>
     /// The snapshot this one was planned against — the one whose catalog
     /// file backed the <c>backup_base_hash</c> the incremental planner
-    /// trusted (ADR-007 §"Selecting the incremental base"). <see langword="null"/>
+    /// trusted. <see langword="null"/>
     /// for the first snapshot of a job (no prior snapshot exists yet) or one
     /// taken without a prior snapshot to plan against.
     /// </summary>
@@ -46,7 +46,7 @@ public sealed record Snapshot
     /// <summary>
     /// Creation timestamp (UTC). The calendar day nightly policy compares
     /// against "yesterday" is this value's <see cref="DateTime.Date"/> — nothing
-    /// adds a separate, coarser bucket key on top of it (ADR-015 §2).
+    /// adds a separate, coarser bucket key on top of it.
     /// </summary>
     public required DateTime CreatedUtc { get; init; }
 
@@ -67,7 +67,7 @@ public sealed record Snapshot
     public ChangeSummary Summary { get; init; } = ChangeSummary.Empty;
 
     /// <summary>
-    /// Whether this snapshot may serve as a restore point — ADR-007: true only
+    /// Whether this snapshot may serve as a restore point: true only
     /// for a committed snapshot. A failed or catalog-dirty snapshot keeps its
     /// manifest and lineage (so the incremental planner can still use it as a
     /// base and verification can still account for its objects) but is never
@@ -76,8 +76,8 @@ public sealed record Snapshot
     public bool IsRestorePoint => Status == SnapshotStatus.Committed;
 
     /// <summary>
-    /// The immutable verification outcome ADR-007 keeps beside the catalog
-    /// row's mutable status (ADR-015 §2). <see cref="VerificationOutcome.NotVerified"/>
+    /// The immutable verification outcome kept beside the catalog
+    /// row's mutable status. <see cref="VerificationOutcome.NotVerified"/>
     /// until a verifier has run for this snapshot.
     /// </summary>
     public VerificationOutcome Verification { get; init; } = VerificationOutcome.NotVerified;

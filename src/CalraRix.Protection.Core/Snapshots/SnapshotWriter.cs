@@ -10,7 +10,7 @@ namespace CalraRix.Protection.Core.Snapshots;
 /// <summary>
 /// Builds a snapshot archive from a pre-computed change set: reads and hashes each added/modified file,
 /// carries forward unchanged content, and commits the manifest. No archive-format logic lives here; all
-/// format knowledge is behind <see cref="ISnapshotStore"/> (<c>REQ-02</c>, <c>NFR-03</c>).
+/// format knowledge is behind <see cref="ISnapshotStore"/>.
 /// </summary>
 public sealed class SnapshotWriter
 {
@@ -88,7 +88,7 @@ public sealed class SnapshotWriter
                 continue;
             }
 
-            // METADATA-ONLY MODE (REQ-05): the scan could not trust this file's size+mtime, but hashing the
+            // METADATA-ONLY MODE: the scan could not trust this file's size+mtime, but hashing the
             // content shows it really is unchanged — carry the previous snapshot's content forward instead of
             // re-extracting and re-storing the same bytes on every run.
             var previousHash = file.PreviousVersion?.Hash;
@@ -144,7 +144,7 @@ public sealed class SnapshotWriter
             }
 
             // Re-check the source is unchanged since it was scanned; a mid-read edit must not produce a
-            // torn snapshot (EC-08, REQ-05).
+            // torn snapshot.
             var updatedState = _sourceReader.TryGetState(fullPath);
             // This check runs after the content is stored, so a file edited mid-read may leave
             // stored bytes that no manifest item points to.
@@ -315,7 +315,7 @@ public sealed class SnapshotWriter
     };
 
     /// <summary>
-    /// REQ-05: a file whose read failed, or that changed mid-read, is genuinely unreadable for this run
+    /// A file whose read failed, or that changed mid-read, is genuinely unreadable for this run
     /// (permissions, locked, torn). When a previous snapshot holds content for it, that content is carried
     /// forward rather than dropping the file: the backup never loses a file over a transient read failure.
     /// Only a file with no previous content at all is left out of the manifest.

@@ -2,12 +2,12 @@ namespace CalraRix.Protection.Core.Storage;
 
 /// <summary>
 /// One retention run's account, appended durably — one JSONL line — next to
-/// the protection log (ADR-011 §4.2).
+/// the protection log.
 ///
 /// Records what was deleted, what was reclaimed, what survived. A pass that
 /// aborted writes one with <see cref="Aborted"/> true and nothing swept — the
 /// line is the audit trail of a pass that was *attempted*, not only of one
-/// that succeeded (ADR-011 §4.4).
+/// that succeeded.
 /// </summary>
 public sealed record RetentionLogEntry
 {

@@ -2,7 +2,7 @@ namespace CalraRix.Protection.Core.Storage;
 
 /// <summary>
 /// Thrown when a referenced content object is missing from the object store at
-/// the moment of commit (ADR-006): integrity verification happens before the
+/// the moment of commit: integrity verification happens before the
 /// catalog row flips to committed.
 /// </summary>
 public sealed class SnapshotCommitValidationException : Exception
