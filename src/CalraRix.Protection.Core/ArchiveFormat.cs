@@ -1,17 +1,17 @@
 namespace CalraRix.Protection.Core;
 
-/// <summary>Version on-disk do archive (formato §13–§19).</summary>
+/// <summary>On-disk versions of the archive format.</summary>
 public static class ArchiveFormat
 {
-    /// <summary>Identificador do formato em <c>archive.json</c>.</summary>
+    /// <summary>Format identifier in <c>archive.json</c>.</summary>
     public const string FormatName = "calrarix.protection.archive";
 
-    /// <summary>Versão do layout do archive (<c>archive.json</c>, objetos, catálogo).</summary>
+    /// <summary>Version of the archive layout (<c>archive.json</c>, objects, catalog).</summary>
     public const int ArchiveFormatVersion = 1;
 
-    /// <summary>Versão do manifesto de snapshot (§15.4: campo presente em toda versão).</summary>
+    /// <summary>Version of the snapshot manifest (a field present in every version).</summary>
     public const int ManifestFormatVersion = 1;
 
-    /// <summary>Algoritmo de hash dos objetos de conteúdo e do manifesto.</summary>
+    /// <summary>Hash algorithm of the content objects and of the manifest.</summary>
     public const string HashAlgorithm = "sha-256";
 }

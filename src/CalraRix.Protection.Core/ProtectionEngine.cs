@@ -5,9 +5,9 @@ using CalraRix.Protection.Core.Snapshots;
 namespace CalraRix.Protection.Core;
 
 /// <summary>
-/// Core §16: a biblioteca stateless que executa proteções. Não mantém estado, não expõe
-/// duas implementações nem roteia entre elas; é instanciada pelo chamador. Sua abstração
-/// testável é a interface de I/O de arquivos, nunca o próprio engine.
+/// The stateless library that runs protections. It keeps no state, exposes no two
+/// implementations and does not route between them; the caller instantiates it. Its testable
+/// abstraction is the file I/O interface, never the engine itself.
 /// </summary>
 public static class ProtectionEngine
 {
@@ -19,9 +19,9 @@ public static class ProtectionEngine
 }
 
 /// <summary>
-/// Fase do pipeline com granularidade de hashing/cópia por byte (§16.10.2). O fluxo de
-/// eventos usa resumo por etapa (<see cref="SnapshotSummary"/>), nunca por bloco. Fica no
-/// core porque também alimenta a restauração (§16.11.2).
+/// Pipeline phase, with hashing/copying granularity per byte. The event stream uses a
+/// per-stage summary (<see cref="ChangeSummary"/>), never a per-block one. It lives in the
+/// core because it also feeds restore.
 /// </summary>
 public enum ProtectionPhase
 {

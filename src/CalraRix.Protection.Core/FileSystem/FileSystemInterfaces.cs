@@ -1,7 +1,7 @@
 namespace CalraRix.Protection.Core.FileSystem;
 
 /// <summary>
-/// Destino de restauração (§16.11): cada método valida sua própria escrita dentro da raiz.
+/// Restore target: each method validates its own write inside the root.
 /// </summary>
 public interface IRestoreTarget
 {
@@ -20,7 +20,7 @@ public interface IRestoreTarget
 }
 
 /// <summary>
-/// Source file storage abstraction (§16.13). Path validation, reparse/symlink handling,
+/// Source file storage abstraction. Path validation, reparse/symlink handling,
 /// read-only enforcement on the target and temp/rename behaviour all live behind this
 /// interface so pipeline and restore can be tested fully in memory.
 /// </summary>

@@ -1,9 +1,9 @@
 namespace CalraRix.Protection.Core.Identifiers;
 
 /// <summary>
-/// Geração de IDs externos (§13.19). UUIDv7/ULID: globalmente únicos e ordenáveis por
-/// tempo, IDs formais do Core (proibido reutilizar IDs antigos). <c>int</c>/autoincremento
-/// é só implementação interna dos catálogos e nunca aparece contratualmente.
+/// Generation of external ids. UUIDv7/ULID: globally unique and sortable by time, the
+/// formal ids of the Core (reusing old ids is forbidden). <c>int</c>/autoincrement is only
+/// an internal detail of the catalogs and never appears in a contract.
 /// </summary>
 public interface IIdGenerator
 {

@@ -1,6 +1,6 @@
 namespace CalraRix.Protection.Core.Restore;
 
-/// <summary>Status do job canônico de restauração (§16.11.3).</summary>
+/// <summary>Status of the canonical restore job.</summary>
 public enum RestoreStatus
 {
     NotStarted,
@@ -15,11 +15,11 @@ public enum RestoreStatus
 }
 
 /// <summary>
-/// Política de colisão do destino (§16.11.5, §6.10). No MVP os override flags de exclusão
-/// mútua colapsam em três políticas. O padrão é skip existing; rename é opcional; overwrite
-/// só com flag explícita. <c>skipExistingFiles</c> proíbe override implícito (§9.9,
-/// `restore.rules.json`) e é honrado como <see cref="SkipExisting"/> independente do resto
-/// da política/caminho de execução; ativa o aviso estendido da confirmação (§17.2.7).
+/// Collision policy at the destination. The mutually exclusive override flags collapse
+/// into three policies. The default is skip existing; rename is optional; overwrite only
+/// with an explicit flag. <c>skipExistingFiles</c> forbids an implicit override
+/// (`restore.rules.json`) and is honoured as <see cref="SkipExisting"/> regardless of the rest
+/// of the policy/execution path; it turns on the extended confirmation warning.
 /// </summary>
 public enum CollisionPolicy
 {

@@ -21,9 +21,9 @@ public enum SnapshotStatus
 }
 
 /// <summary>
-/// Mudança do item entre o snapshot anterior (baseline) e o corrente (§11.8). No MVP
-/// todo incremental grava o manifesto completo; estes estados alimentam o detalhe da UI,
-/// nunca omitem o manifesto nem escondem buraco de cobertura.
+/// Change of an item between the previous snapshot (baseline) and the current one. Every
+/// incremental writes the full manifest; these states feed the UI detail and never omit
+/// the manifest or hide a gap in coverage.
 /// </summary>
 public enum ItemChangeState
 {

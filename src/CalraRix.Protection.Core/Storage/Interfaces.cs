@@ -38,8 +38,8 @@ public interface IContentReader
 }
 
 /// <summary>
-/// Metadados do archive em disco (§17, §18): descritor, manifestos, jobs e snapshots.
-/// Toda escrita é atômica (temp + rename interno ao archive), nunca no alvo.
+/// On-disk archive metadata: descriptor, manifests, jobs and snapshots.
+/// Every write is atomic (temp + rename inside the archive), never on the target.
 /// </summary>
 public interface IArchiveMetadataStore
 {
@@ -57,7 +57,7 @@ public interface IArchiveMetadataStore
 }
 
 /// <summary>
-/// Catálogo SQLite auxiliar reconstruível (§18). Nunca substitui o filesystem.
+/// Auxiliary, rebuildable SQLite catalog. It never replaces the filesystem.
 /// </summary>
 public interface IArchiveCatalog : IDisposable
 {
@@ -77,9 +77,9 @@ public interface IArchiveCatalog : IDisposable
 public interface IRestoreLogWriter
 {
     /// <summary>
-    /// Grava uma linha do log de auditoria da restauração (§16.11.6), agregado por arquivo
-    /// base (§17.5). Append atômico com fsync dentro do archive; <c>JobId</c> roteia o
-    /// arquivo mensal <c>{yyyy-MM}.jsonl</c>.
+    /// Writes one line of the restore audit log, aggregated per base file. Atomic append with
+    /// fsync inside the archive; <c>JobId</c> routes it to the monthly file
+    /// <c>{yyyy-MM}.jsonl</c>.
     /// </summary>
     void Write(string jobId, RestoreLogEntry entry);
 }
@@ -103,6 +103,6 @@ public interface IRetentionStore
 
 public interface IRetentionLogWriter
 {
-    /// <summary>Grava uma linha do log de auditoria da retenção (§16.9.4). Mesma convenção de <see cref="IRestoreLogWriter.Write"/>.</summary>
+    /// <summary>Writes one line of the retention audit log. Same convention as <see cref="IRestoreLogWriter.Write"/>.</summary>
     void Write(string jobId, RetentionLogEntry entry);
 }
