@@ -88,5 +88,5 @@ public sealed record Snapshot
     /// manifest text, so a catalog or lineage query never has to decode the
     /// payload to answer "what version is this".
     /// </summary>
-    public int ManifestFormatVersion { get; init; } = 1;
+    public int ManifestFormatVersion { get; init; } = ArchiveFormat.ManifestFormatVersion;
 }

@@ -193,8 +193,8 @@ public sealed class SnapshotWriter
             ParentSnapshotId = parentSnapshotId,
             CreatedUtc = createdUtc,
             SourceRootDisplay = job.SourceRootPath,
-            HashAlgorithm = "sha-256",
-            EngineVersion = "1.0.0",
+            HashAlgorithm = ArchiveFormat.HashAlgorithm,
+            EngineVersion = ProtectionEngine.Version,
             Counts = new ManifestCounts
             {
                 Added = items.Count(i => i.Type == ItemType.File && i.State == ItemChangeState.Added),

@@ -18,7 +18,7 @@ public static class ArchiveCompatibility
         }
 
         // Ordinal comparison, so a format name that differs only in case is refused.
-        if (!string.Equals(descriptor.Format, "calrarix.protection.archive", StringComparison.Ordinal))
+        if (!string.Equals(descriptor.Format, ArchiveFormat.FormatName, StringComparison.Ordinal))
         {
             throw new UnsupportedArchiveException(
                 $"This folder is not an CalraRix protection archive (format '{descriptor.Format ?? "unspecified"}').");
@@ -26,7 +26,7 @@ public static class ArchiveCompatibility
 
         // Checked before the general mismatch so a future version gets the "update Guard" message
         // instead of a generic refusal.
-        if (descriptor.ArchiveFormatVersion > 1)
+        if (descriptor.ArchiveFormatVersion > ArchiveFormat.ArchiveFormatVersion)
         {
             throw new UnsupportedArchiveException(
                 $"This archive was written in a newer format (version {descriptor.ArchiveFormatVersion}) than this " +
@@ -35,7 +35,7 @@ public static class ArchiveCompatibility
 
         // Catches a null version (lifted comparison above is false) and zero or negative values;
         // only exactly 1 passes.
-        if (descriptor.ArchiveFormatVersion != 1)
+        if (descriptor.ArchiveFormatVersion != ArchiveFormat.ArchiveFormatVersion)
         {
             throw new UnsupportedArchiveException(
                 $"This archive's format version ({descriptor.ArchiveFormatVersion?.ToString() ?? "unspecified"}) is not one " +

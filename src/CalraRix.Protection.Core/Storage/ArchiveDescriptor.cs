@@ -10,8 +10,8 @@ public sealed record ArchiveDescriptor
     public required string ArchiveId { get; init; }
     public required string CreatedBy { get; init; }
     public required string CreatedByVersion { get; init; }
-    public string EngineVersion { get; init; } = "1.0.0";
-    public string HashAlgorithm { get; init; } = "sha-256";
+    public string EngineVersion { get; init; } = ProtectionEngine.Version;
+    public string HashAlgorithm { get; init; } = ArchiveFormat.HashAlgorithm;
     public required DateTime CreatedUtc { get; init; }
     public string? MachineHint { get; init; }
 }
