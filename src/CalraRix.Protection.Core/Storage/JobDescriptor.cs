@@ -1,4 +1,3 @@
-using System.Text.Json;
 using CalraRix.Protection.Core.Jobs;
 
 namespace CalraRix.Protection.Core.Storage;

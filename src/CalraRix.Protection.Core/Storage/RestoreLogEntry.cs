@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace CalraRix.Protection.Core.Storage;
 
 public sealed record RestoreLogEntry
