@@ -1,7 +1,7 @@
 namespace CalraRix.Nest.Infrastructure.Database;
 
 /// <summary>
-/// Thrown when nest.db was created by a newer app than this build (spec Section 14.1): the schema version
+/// Thrown when nest.db was created by a newer app than this build: the schema version
 /// recorded in the database is higher than this build supports.
 /// </summary>
 public sealed class DatabaseTooNewException : Exception

@@ -18,9 +18,9 @@ internal static class DocumentFilterSql
 
     /// <summary>
     /// Returns parameter-bound WHERE fragments and a binder for the given filters.
-    /// Every filter defaults to the no-op state, so existing behaviour is unchanged (#34/#35/#37).
+    /// Every filter defaults to the no-op state, so existing behaviour is unchanged.
     /// The optional <paramref name="collectionId"/> restricts results to documents
-    /// that are members of the supplied collection (#104).
+    /// that are members of the supplied collection.
     /// </summary>
     public static (IReadOnlyList<string> Conditions, Action<SqliteCommand> Bind) Build(
         bool needsReviewOnly,

@@ -4,16 +4,16 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
 /// Maps the lossless <see cref="DocumentSortField"/> enum to a stable ORDER BY
-/// clause, always terminated by an <c>id DESC</c> tie-breaker so paging/REC-1
+/// clause, always terminated by an <c>id DESC</c> tie-breaker so paging
 /// is deterministic.
 /// </summary>
 internal static class DocumentSortSql
 {
     /// <summary>
-    /// When <paramref name="pinnedFirst"/> is set (#112, applied only on the
+    /// When <paramref name="pinnedFirst"/> is set (applied only on the
     /// unfiltered view) the SQL orders pinned rows before the field's own
     /// ordering. The default keeps the ORDER BY byte-identical to the
-    /// pre-#112 shape.
+    /// shape without pinning.
     /// </summary>
     public static string BuildOrderBy(
         DocumentSortField sort,

@@ -10,9 +10,8 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 /// <paramref name="targetWidthPx"/>. The body text comes from the same
 /// word/document.xml extraction the search service uses
 /// (<see cref="DocxTextReader"/>), so the snapshot always shows what the file
-/// actually says rather than a "Word document" label (GH #97). Matching the
-/// /api/cards/{id}/thumbnail route contract, it returns as soon as any
-/// PNG is produced — the text is clipped to the page, so the opening lines
+/// actually says rather than a "Word document" label. It returns as soon
+/// as any PNG is produced — the text is clipped to the page, so the opening lines
 /// of the text are always the visible ones. A file that yields no readable
 /// text is drawn as an empty page.
 /// </summary>
@@ -120,7 +119,7 @@ public sealed class DocxThumbnailGenerator : IThumbnailGenerator
 
     private static SKTypeface ResolveSansTypeface(bool bold)
     {
-        // Mirrors the ESC.3 family fallback chain used elsewhere (#97).
+        // Mirrors the family fallback chain used elsewhere.
         var style = bold ? SKFontStyle.Bold : SKFontStyle.Normal;
         string[] families =
         {

@@ -4,11 +4,11 @@ using Tesseract;
 namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
-/// OCR via Tesseract 5, offline. Implementation from spec Section 11 / Part B.
+/// OCR via Tesseract 5, offline.
 /// Ships the "fast" English LSTM model (eng.traineddata); engine/config changes (e.g. adding a second language) are
-/// re-OCR events and bump ocr_engine_version per the spec.
+/// re-OCR events and bump ocr_engine_version.
 /// Thread-safety: the Tesseract engine is not safe to use concurrently, so calls are serialized with a semaphore;
-/// concurrency is achieved at the page-processing level instead (spec 11.4).
+/// concurrency is achieved at the page-processing level instead.
 /// </summary>
 public sealed class TesseractOcrEngine : IOcrEngine, IDisposable
 {

@@ -4,14 +4,14 @@ using SkiaSharp;
 namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
-/// Draws a 4:3 preview card showing the first lines of a text-based chart (spec Section 11.7). The text is read
+/// Draws a 4:3 preview card showing the first lines of a text file. The text is read
 /// up to a fixed byte limit so a huge file doesn't blow memory; lines are clipped to fit the card width.
 /// If the card can't be drawn for any reason, false is returned.
 /// </summary>
 public sealed class TextFileThumbnailGenerator : IThumbnailGenerator
 {
     /// <summary>
-    /// Thumbnail-renderer version stamp (<c>ThumbnailGenerator</c>, design Section 8) - a persistent fact: bump it
+    /// Thumbnail-renderer version stamp - a persistent fact: bump it
     /// whenever the preview card's look changes, so the regenerations designed around it can be chased down.
     /// </summary>
     public const string EngineVersion = "TextFile/preview/v2";
@@ -114,7 +114,7 @@ public sealed class TextFileThumbnailGenerator : IThumbnailGenerator
         }
     }
 
-    // Mono text reads cleanest for chart lines of varying length. Prefer well-known monospaced families before
+    // Mono text reads cleanest for lines of varying length. Prefer well-known monospaced families before
     // falling back to whatever the OS has.
     private static SKTypeface ResolveMonospaceTypeface()
     {

@@ -3,14 +3,14 @@ using CalraRix.Nest.Application.Documents;
 namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
-/// TIFF bitmap thumbnails (spec Section 11.7): decode the first frame, then the shared top-crop 4:3 + Mitchell step,
-/// so a TIFF avatar matches the card framing of every other image format. A multi-frame TIFF contributes only its
-/// first frame - thumbnails represent one chart.
+/// TIFF bitmap thumbnails: decode the first frame, then the shared top-crop 4:3 + Mitchell step,
+/// so a TIFF thumbnail matches the card framing of every other image format. A multi-frame TIFF contributes only its
+/// first frame - thumbnails represent one page.
 /// </summary>
 public sealed class TiffThumbnailGenerator : IThumbnailGenerator
 {
     /// <summary>
-    /// Thumbnail-renderer version stamp (<c>ThumbnailGenerator</c>, design Section 8) - bump it whenever the decode or
+    /// Thumbnail-renderer version stamp - bump it whenever the decode or
     /// composition changes, so the regenerations designed around it can be chased down.
     /// </summary>
     public const string EngineVersion = "TiffSkia/topCrop4x3+mitchell/v1";

@@ -6,7 +6,7 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
 /// Plain .txt extraction - StreamReader with encoding auto-detect (handles UTF-8 BOM natively; falls back to UTF-8),
-/// then a trim. Spec 11.3: the most trivial engine - no special handling beyond encoding detection.
+/// then a trim. The most trivial engine - no special handling beyond encoding detection.
 /// </summary>
 public sealed class TxtTextExtractor : ITextExtractor
 {
@@ -14,7 +14,7 @@ public sealed class TxtTextExtractor : ITextExtractor
     private const string TextMimeType = "text/plain";
 
     /// <summary>
-    /// Extractor version stamp (<c>TextExtractor</c>, design Section 8.2) - a persistent fact: bump it whenever the
+    /// Extractor version stamp - a persistent fact: bump it whenever the
     /// extraction output changes, to chase the derived data that came out of this extractor.
     /// </summary>
     public const string EngineVersion = "Txt/utf8+bom/v1";

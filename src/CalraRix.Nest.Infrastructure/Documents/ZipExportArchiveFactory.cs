@@ -6,7 +6,7 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 
 /// <summary>
 /// Opens export archives as Deflate <c>.zip</c> files. Bytes are written to a sibling <c>.tmp</c> and only moved to
-/// the target path on <see cref="IExportArchive.CommitAsync"/> (spec Section 15.4): an uncommitted export has its
+/// the target path on <see cref="IExportArchive.CommitAsync"/>: an uncommitted export has its
 /// <c>.tmp</c> removed (best effort), never leaving a half-written archive at the chosen path.
 /// </summary>
 public sealed class ZipExportArchiveFactory : IExportArchiveFactory

@@ -4,7 +4,7 @@ using CalraRix.Nest.Application.Documents;
 
 namespace CalraRix.Nest.Infrastructure.Documents;
 
-/// <summary>Reads <c>.zip</c>/<c>.nest</c> archives opened by the import inspection services (spec Section 15.4).</summary>
+/// <summary>Reads <c>.zip</c>/<c>.nest</c> archives opened by the import inspection services.</summary>
 public sealed class ZipImportArchiveFactory : IImportArchiveFactory
 {
     public Task<IImportArchive> OpenAsync(string archiveFilePath, CancellationToken cancellationToken = default)
@@ -79,7 +79,7 @@ internal sealed class ZipImportArchive : IImportArchive
         return Task.FromResult<Stream?>(entry?.Open());
     }
 
-    /// <summary>Entry paths are URI-style in both spec examples (Section 15.1), so <c>\</c> separators normalize to <c>/</c>.</summary>
+    /// <summary>Entry paths are URI-style, so <c>\</c> separators normalize to <c>/</c>.</summary>
     private ZipArchiveEntry? FindEntry(string entryPath)
     {
         ArgumentException.ThrowIfNullOrEmpty(entryPath);
