@@ -12,8 +12,7 @@ namespace CalraRix.Nest.Infrastructure.Documents;
 /// <c>&lt;w:t&gt;</c> element. Structure markup (paragraph borders, run
 /// properties, fonts) is never emitted because only text nodes are kept.
 ///
-/// Mirrors <see cref="OpenDocumentTextExtractor"/>'s shape: synchronous zip
-/// open + async content read, with a defensive inner cap on extracted length
+/// Synchronous zip open + async content read, with a defensive inner cap on extracted length
 /// as a final guard against a crafted zip with a valid entry name but a
 /// pathological element structure.
 /// </summary>
@@ -168,7 +167,7 @@ internal static class DocxTextReader
 
             // Defensive cap: once the accumulated text far exceeds any
             // realistic search-relevant length, stop reading.
-            if (sb.Length >= ctsMaxExtractedChars + 1)
+            if (sb.Length >= ExtractedTextLimits.MaxCharacters + 1)
             {
                 break;
             }
@@ -199,13 +198,6 @@ internal static class DocxTextReader
             }
         }
 
-        var raw = sb.ToString().Trim();
-        return raw;
+        return sb.ToString().Trim();
     }
-
-    /// <summary>
-    /// Mirrors <see cref="TextExtractionService.MaxExtractedChars"/> without
-    /// taking a dependency on the Application layer's internal constant.
-    /// </summary>
-    private const int ctsMaxExtractedChars = 500_000;
 }

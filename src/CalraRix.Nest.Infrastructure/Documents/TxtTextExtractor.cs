@@ -36,7 +36,7 @@ public sealed class TxtTextExtractor : ITextExtractor
             int read;
             // Reading stops once just over 500,000 characters are held; the last 8192-character
             // read can overshoot this, and the result is not trimmed back to it.
-            while (sb.Length < 500_001 && (read = await reader.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
+            while (sb.Length < ExtractedTextLimits.MaxCharacters + 1 && (read = await reader.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
             {
                 sb.Append(buffer, 0, read);
             }
