@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         {
             FontSize = 9,
             FontWeight = FontWeight.SemiBold,
-            Foreground = new ImmutableSolidColorBrush(uint.MaxValue),
+            Foreground = new ImmutableSolidColorBrush(Colors.White),
         };
         kindText.Bind(TextBlock.TextProperty, new Binding("Kind"));
         kindBadge.Child = kindText;
