@@ -1,4 +1,6 @@
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -6,14 +8,10 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-
 using CalraRix.Nest.Desktop.Localization;
 using CalraRix.Nest.Desktop.ViewModels;
 
 namespace CalraRix.Nest.Desktop.Views;
-
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 
 /// <summary>
 /// Document detail view.
