@@ -149,7 +149,7 @@ public sealed class ImportDocumentUseCase
                 mimeType,
                 stored.SizeBytes,
                 importedAt,
-                TagState: ImportStatus.Finalized,
+                ImportStatus: ImportStatus.Finalized,
                 TextExtractionStatus: extraction.Status,
                 OcrStatus: ocrStatus,
                 HasExtractableText: extraction.Status == TextExtractionStatus.Complete && !string.IsNullOrWhiteSpace(extraction.Text),

@@ -14,7 +14,7 @@ public sealed record DocumentRecord(
     string MimeType,
     long FileSizeBytes,
     DateTimeOffset ImportedAtUtc,
-    ImportStatus TagState,
+    ImportStatus ImportStatus,
     TextExtractionStatus TextExtractionStatus,
     OcrStatus OcrStatus,
     bool HasExtractableText,

@@ -297,7 +297,7 @@ public sealed class SqliteDocumentRepository : IDocumentRepository
         p.AddWithValue("$mimeType", document.MimeType);
         p.AddWithValue("$fileSizeBytes", document.FileSizeBytes);
         p.AddWithValue("$importedAt", FormatUtc(document.ImportedAtUtc));
-        p.AddWithValue("$importStatus", document.TagState.ToString());
+        p.AddWithValue("$importStatus", document.ImportStatus.ToString());
         p.AddWithValue("$textStatus", document.TextExtractionStatus.ToString());
         p.AddWithValue("$ocrStatus", document.OcrStatus.ToString());
         p.AddWithValue("$hasText", document.HasExtractableText ? 1 : 0);
