@@ -129,7 +129,7 @@ public sealed class ImportFromArchiveUseCase
             return new ImportArchiveResult(0, 0, 0, null, null);
 
         // The cap is checked before the loop, so an oversized manifest imports nothing at all.
-        if (manifest.Documents.Length > 100000)
+        if (manifest.Documents.Length > ArchiveIntegrity.MaxDocumentCount)
             throw new NotANestArchiveException(NotANestArchiveReason.TooManyDocuments, $"This archive declares {manifest.Documents.Length} documents, more than this version of Nest will import at once.");
 
         int imported = 0, duplicates = 0, failed = 0;
@@ -311,7 +311,7 @@ public sealed class ImportFromArchiveUseCase
             await using var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             // Cap the extracted size (2 GiB) by counting the bytes actually read, rather
             // than trusting an unverified pre-extraction size.
-            await ArchiveIntegrity.CopyWithLimitAsync(entryStream, dst, 2147483648L, cancellationToken).ConfigureAwait(false);
+            await ArchiveIntegrity.CopyWithLimitAsync(entryStream, dst, ArchiveIntegrity.MaxEntryBytes, cancellationToken).ConfigureAwait(false);
             return tempPath;
         }
         catch
