@@ -75,11 +75,10 @@ public sealed class ImportDocumentUseCase
         }
 
         var originalFileName = Path.GetFileName(sourceFilePath);
-        var detectedKind = FileKinds.FromFileName(originalFileName)
+        var fileKind = FileKinds.FromFileName(originalFileName)
             ?? throw new UnsupportedFileTypeException(
                 Path.GetExtension(originalFileName),
                 $"Unsupported file type: '{Path.GetExtension(originalFileName)}'. Supported: PDF, JPG, PNG, TIFF, DOCX, TXT.");
-        var fileKind = detectedKind;
 
         // Taken once so storage and the record share the same import time.
         var importedAt = _clock.UtcNow;
@@ -287,7 +286,7 @@ public sealed class ImportDocumentUseCase
             ".tif" or ".tiff" => "image/tiff",
             ".heic" => "image/heic",
             ".webp" => "image/webp",
-            _ => (string?)null,
+            _ => null,
         };
     }
 }
