@@ -28,7 +28,7 @@ public interface IDocumentRepository
     /// </summary>
     Task<IReadOnlyList<DocumentRecord>> ListRecentAsync(int limit, CancellationToken cancellationToken = default);
 
-    // Producer-side single-query join (IMPORTANT 5). Returns recent
+    // Producer-side single-query join. Returns recent
     // documents joined with their best text source per row,
     // preferring OCR text when OcrStatus == Succeeded. MauiFacade
     // doesn't have to run N follow-up async queries against
@@ -39,10 +39,10 @@ public interface IDocumentRepository
     // is already in the library without loading the full row.
     Task<bool> ExistsByContentHashAsync(string contentHash, CancellationToken cancellationToken = default);
 
-    // v0.12.5: returns every row whose ContentHash matches `contentHash`
+    // Returns every row whose ContentHash matches `contentHash`
     // (empty list when none / empty input). Backs the Find duplicates
     // panel, which uses its own collapse-by-hash grouping rather than
-    // v0.3.0's Duplicates.db-based one.
+    // the older Duplicates.db-based one.
     Task<IReadOnlyList<DocumentId>> FindIdsByContentHashAsync(string contentHash, CancellationToken cancellationToken = default);
 
     // Search uses this to show "showing X of Y documents" alongside
@@ -59,17 +59,17 @@ public interface IDocumentRepository
         GroupId? collectionId = null,
         CancellationToken cancellationToken = default);
 
-    // v0.12.5: row count backing the Find duplicates button badge. Uses
+    // Row count backing the Find duplicates button badge. Uses
     // the same collection-id subquery as the collapse-by-hash adapters,
     // so the value matches the number of hash groups the UI will render.
     Task<int> CountDuplicateDocumentsAsync(CancellationToken cancellationToken = default);
 
-    // v0.7.0 (Sweep C item #6): one SQL GROUP BY instead of repeated
+    // One SQL GROUP BY instead of repeated
     // 250-row Shelf fetches per tab open. Maps `FileKind` to per-type
     // count; missing kinds are absent from the dictionary.
     Task<IReadOnlyDictionary<FileKind, int>> GetCountsByKindAsync(CancellationToken cancellationToken = default);
 
-    // v0.16.0: every distinct tag name seen across documents, sorted ascending,
+    // Every distinct tag name seen across documents, sorted ascending,
     // case-insensitive. Feeds EditMetadataPage's TagPicker suggestion list.
     Task<IReadOnlyList<string>> GetAllTagNamesAsync(CancellationToken cancellationToken = default);
 
@@ -84,7 +84,7 @@ public interface IDocumentRepository
         DateTimeOffset extractedAtUtc,
         CancellationToken cancellationToken = default);
 
-    // v0.10.7 (pin): persist pinned state on the documents row. Callers
+    // Persist pinned state on the documents row. Callers
     // pair this with IThumbnailStore.CopyPinnedAsync / DeleteUnpinnedAsync
     // so the library cache mirrors the pinned flag.
     Task SetPinnedAsync(DocumentId id, bool pinned, CancellationToken cancellationToken = default);
@@ -95,20 +95,20 @@ public interface IDocumentRepository
     // DocumentNotFoundException when the row does not exist.
     Task<string?> GetExtractedTextAsync(DocumentId id, CancellationToken cancellationToken = default);
 
-    // v0.10.4 (H9): same as GetExtractedTextAsync but also returns the
+    // Same as GetExtractedTextAsync but also returns the
     // wasTruncated flag from document_content.was_truncated. Throws
     // DocumentNotFoundException when the row does not exist.
     Task<(string? Text, bool WasTruncated)> GetExtractedTextWithFlagAsync(DocumentId id, CancellationToken cancellationToken = default);
 
-    // v0.11.8 (Drop B): unified reader body. Single SQL call that joins
+    // Unified reader body. Single SQL call that joins
     // `documents` + `document_content` + `ocr_result`, selecting OCR text and its
     // persisted search source together when OCR succeeded, otherwise extraction
     // text. Returns null when the document row is missing.
     Task<RestorableExtractedText?> GetRestorableExtractedTextAsync(DocumentId id, CancellationToken cancellationToken = default);
 
-    // v0.11.8 / v0.11.10 (sweep 2): OCR activity writes. Called by the post-import
-    // chain (v0.11.10) after an OCR attempt; the search index is refreshed on
-    // Succeeded only. v0.11.10 (finding 2): no CancellationToken is forwarded into
+    // OCR activity writes. Called by the post-import
+    // chain after an OCR attempt; the search index is refreshed on
+    // Succeeded only. No CancellationToken is forwarded into
     // the persistence awaits — OCR text is already computed, so SAVE runs to
     // completion even if the caller has been cancelled. Scheduling honours
     // cancellation via OcrService.RunForDocumentAsync catching OperationCanceledException
@@ -123,7 +123,7 @@ public interface IDocumentRepository
         CancellationToken cancellationToken = default);
 
 
-    // v0.16.0: permanently remove a document row and its dependents
+    // Permanently remove a document row and its dependents
     // (document_content, ocr_result, fts_index). The caller is expected to remove
     // the managed file from disk separately.
     Task DeleteAsync(DocumentId id, CancellationToken cancellationToken = default);

@@ -3,7 +3,7 @@ namespace CalraRix.Nest.Application.Documents;
 // Cheap read-only probe used by SystemHealthService.CheckPdfReadabilityAsync
 // to verify the stored PDFs can still be loaded by PdfPig without firing
 // off a full text extraction (which would be expensive for every document
-// and would percolate through the v0.9.2 extraction pipeline). The probe
+// and would percolate through the extraction pipeline). The probe
 // opens the PDF, asks PdfPig for at most one letter, and closes the
 // document; any IOException / file-format / XReference error is surfaced
 // as `false` so the caller can attribute "unreadable" to a single doc

@@ -1,8 +1,8 @@
 namespace CalraRix.Nest.Application.Documents;
 
 // Counterpart to IPdfPageRenderer for multi-page TIFFs. The OCR sweep calls GetPageCountAsync once
-// to know how many pages to queue, then RenderPagePngAsync per page. Required for v0.2.2 - V0.2.1 only
-// OCR'd page 1 of TIFFs; v0.3.x picks up pages 2+ behind the per-match page index the reader surfaces.
+// to know how many pages to queue, then RenderPagePngAsync per page, so every
+// page of a TIFF is OCR'd, not only the first.
 public interface ITiffPageRenderer
 {
     /// <summary>

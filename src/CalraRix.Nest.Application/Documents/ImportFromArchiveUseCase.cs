@@ -158,7 +158,7 @@ public sealed class ImportFromArchiveUseCase
             string? tempPath = null;
             try
             {
-                // ── 1. Stream the entry from the archive into a throwaway temp file. ──
+                // ── Stream the entry from the archive into a throwaway temp file. ──
                 // (The document's transferred bytes, preserved byte-identically from export.)
                 tempPath = await ExtractToTempAsync(archive, entry, cancellationToken).ConfigureAwait(false);
                 // A null result means the archive has no such entry. No temp folder was created,
@@ -170,7 +170,7 @@ public sealed class ImportFromArchiveUseCase
                 }
                 tempDir = Path.GetDirectoryName(tempPath);
 
-                // ── 2. Content-hash the extracted file and check it against the manifest. ──
+                // ── Content-hash the extracted file and check it against the manifest. ──
                 // A corrupted archive entry (or a mis-declared hash) is never trusted: it's
                 // moved to /Library/Failed for review instead of being imported as if it
                 // were the real document.
@@ -185,7 +185,7 @@ public sealed class ImportFromArchiveUseCase
                     continue;
                 }
 
-                // ── 3. Dedup on the verified hash. ──
+                // ── Dedup on the verified hash. ──
                 if (await _repository.ExistsByContentHashAsync(computedHash, cancellationToken).ConfigureAwait(false))
                 {
                     // Duplicates are counted apart from failures. Their copy is kept for review,
@@ -195,7 +195,7 @@ public sealed class ImportFromArchiveUseCase
                     continue;
                 }
 
-                // ── 4. New content: commit, persist metadata, index. ──
+                // ── New content: commit, persist metadata, index. ──
                 // (Any failure in the actual import itself still maps to /Library/Failed,
                 // not to a crash.)
                 ImportDocumentResult? result = null;

@@ -9,7 +9,7 @@ namespace CalraRix.Nest.Application.Localization;
 /// (no placeholder) so the offending key name surfaces in the snapshot
 /// itself rather than being hidden behind a decorated placeholder.
 ///
-/// v0.10.4 (P5): scope is internal typed snapshots only. <c>IUiStrings</c> is not
+/// Scope is internal typed snapshots only. <c>IUiStrings</c> is not
 /// a replacement for <c>IStringLocalizer</c>; it is the smallest DI shape that lets
 /// the snapshot body resolve code text per the active culture at append time.
 /// </summary>

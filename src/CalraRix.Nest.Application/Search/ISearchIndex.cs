@@ -21,16 +21,15 @@ public interface ISearchIndex
     /// </summary>
     Task<IReadOnlyList<SearchResult>> SearchAsync(SearchQuery query, int limit, CancellationToken cancellationToken = default);
 
-    // Manual Search filters with v0.3.0 Group filter + paging. v0.5.0
-    // gained the duplicatesOnly filter. v0.6.0 added the collectionId
+    // Manual Search filters with the Group filter + paging, the duplicatesOnly
+    // filter and the collectionId
     // filter that joins Library.db.collection_membership via SQL ATTACH.
     Task<IReadOnlyList<SearchResult>> SearchAsync(SearchQuery query, IReadOnlyCollection<FileKind> kinds, bool needsReviewOnly, DocumentCategory? category, Documents.DocumentSortField sort, bool descending, int limit, int offset, bool duplicatesOnly = false, GroupId? collectionId = null, CancellationToken cancellationToken = default);
 
     // Count of documents matching the same WHERE clause as SearchAsync.
     Task<int> CountMatchesAsync(SearchQuery query, IReadOnlyCollection<FileKind> kinds, bool needsReviewOnly, DocumentCategory? category, bool duplicatesOnly = false, GroupId? collectionId = null, CancellationToken cancellationToken = default);
 
-    // v0.10.3 (P3 / health-check information leakage fix): total
-    // row count in the FTS5 index, including rows the v2 index
+    // Total row count in the FTS5 index, including rows the v2 index
     // contract orphan-skipped (those `st.Text IS NULL` documents
     // still belong to the index even though FindUnindexed keeps
     // them in the ledger). MauiFacade.GetNestHealthStatusAsync

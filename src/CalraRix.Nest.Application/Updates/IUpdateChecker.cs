@@ -1,6 +1,6 @@
 namespace CalraRix.Nest.Application.Updates;
 
-// Application-layer port for the v0.3.0 "Check for Updates" manual
+// Application-layer port for the "Check for Updates" manual
 // action. Reads a release manifest endpoint for the latest release
 // and reports whether the running Nest build is older than
 // the published one. The default Infrastructure adapter is HTTP only;
