@@ -1,7 +1,7 @@
 namespace CalraRix.Nest.Application.Documents;
 
 /// <summary>OCR output for a single page: the recognised text and the mean word-level
-/// confidence (0.0–1.0) as reported by the OCR engine.</summary>
+/// confidence (0–100) as reported by the OCR engine.</summary>
 public sealed record OcrPageResult(string Text, float MeanConfidence);
 
 /// <summary>UI progress report for a multi-page OCR pass.</summary>
