@@ -129,7 +129,7 @@ public sealed class ImportFromArchiveUseCase
             return new ImportArchiveResult(0, 0, 0, null, null);
 
         // The cap is checked before the loop, so an oversized manifest imports nothing at all.
-        if (manifest.Documents.Length > 100000)
+        if (manifest.Documents.Length > ArchiveIntegrity.MaxDocumentCount)
             throw new NotANestArchiveException(NotANestArchiveReason.TooManyDocuments, $"This archive declares {manifest.Documents.Length} documents, more than this version of Nest will import at once.");
 
         int imported = 0, duplicates = 0, failed = 0;
@@ -158,7 +158,7 @@ public sealed class ImportFromArchiveUseCase
             string? tempPath = null;
             try
             {
-                // ── 1. Stream the entry from the archive into a throwaway temp file. ──
+                // ── Stream the entry from the archive into a throwaway temp file. ──
                 // (The document's transferred bytes, preserved byte-identically from export.)
                 tempPath = await ExtractToTempAsync(archive, entry, cancellationToken).ConfigureAwait(false);
                 // A null result means the archive has no such entry. No temp folder was created,
@@ -170,7 +170,7 @@ public sealed class ImportFromArchiveUseCase
                 }
                 tempDir = Path.GetDirectoryName(tempPath);
 
-                // ── 2. Content-hash the extracted file and check it against the manifest. ──
+                // ── Content-hash the extracted file and check it against the manifest. ──
                 // A corrupted archive entry (or a mis-declared hash) is never trusted: it's
                 // moved to /Library/Failed for review instead of being imported as if it
                 // were the real document.
@@ -185,7 +185,7 @@ public sealed class ImportFromArchiveUseCase
                     continue;
                 }
 
-                // ── 3. Dedup on the verified hash. ──
+                // ── Dedup on the verified hash. ──
                 if (await _repository.ExistsByContentHashAsync(computedHash, cancellationToken).ConfigureAwait(false))
                 {
                     // Duplicates are counted apart from failures. Their copy is kept for review,
@@ -195,7 +195,7 @@ public sealed class ImportFromArchiveUseCase
                     continue;
                 }
 
-                // ── 4. New content: commit, persist metadata, index. ──
+                // ── New content: commit, persist metadata, index. ──
                 // (Any failure in the actual import itself still maps to /Library/Failed,
                 // not to a crash.)
                 ImportDocumentResult? result = null;
@@ -311,7 +311,7 @@ public sealed class ImportFromArchiveUseCase
             await using var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             // Cap the extracted size (2 GiB) by counting the bytes actually read, rather
             // than trusting an unverified pre-extraction size.
-            await ArchiveIntegrity.CopyWithLimitAsync(entryStream, dst, 2147483648L, cancellationToken).ConfigureAwait(false);
+            await ArchiveIntegrity.CopyWithLimitAsync(entryStream, dst, ArchiveIntegrity.MaxEntryBytes, cancellationToken).ConfigureAwait(false);
             return tempPath;
         }
         catch
