@@ -1,5 +1,4 @@
 // ─────────────────────────────────────────────────────────────────────────────
-// PATH: CalraRix.Nest.Domain/Licensing/Application/ImportLicenseUseCase.cs
 // Application use case - drives ILicenseValidator / ILicenseStore /
 // ILicenseStateProvider. Does not call any platform API directly; all
 // platform concerns live behind those interfaces.
