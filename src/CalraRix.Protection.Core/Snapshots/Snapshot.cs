@@ -4,12 +4,12 @@ namespace CalraRix.Protection.Core.Snapshots;
 
 /// <summary>
 /// A persisted snapshot catalog entry — one row in the
-/// <c>snapshot_catalog</c> table of the index, carrying
+/// <c>snapshots</c> table of the catalog, carrying
 /// the data that nothing else holds: lineage (which
 /// snapshot an incremental one is a delta against), when it was taken, and
 /// its status. Everything goes through
-/// <see cref="Indexing.ProtectionIndex.GetSnapshotsForJobAsync"/> and
-/// <see cref="Indexing.ProtectionIndex.RefreshSnapshotCatalogAsync"/> — no
+/// <see cref="Storage.IArchiveCatalog.ListSnapshots"/> and
+/// <see cref="Storage.IArchiveCatalog.UpsertSnapshot"/> — no
 /// caller ever reads SQL.
 ///
 /// No <c>CatalogKey</c> here: that column is a UTC-seconds-truncated

@@ -6,7 +6,7 @@ namespace CalraRix.Protection.Core.Snapshots;
 public sealed record SnapshotResult
 {
     /// <summary>
-    /// GUID string. Newly assigned by the protection engine.
+    /// ULID string by default. Newly assigned by the protection engine.
     /// </summary>
     public required string SnapshotId { get; init; }
 
@@ -22,8 +22,6 @@ public sealed record SnapshotResult
 
     /// <summary>
     /// UTC time when manifest creation completed.
-    /// Independent from SessionRecord.CreatedUtc which
-    /// tracks the start of the entire session.
     /// </summary>
     public required DateTime CreatedUtc { get; init; }
 

@@ -31,7 +31,7 @@ public sealed class SnapshotWriter
 
     /// <summary>
     /// Captures a snapshot of <paramref name="job"/>'s source using the change set from a completed scan. A
-    /// failure before the manifest is committed leaves the snapshot uncommitted (never Ready).
+    /// failure before the manifest is committed leaves the snapshot uncommitted.
     /// </summary>
     public SnapshotResult Write(
         ProtectionJob job,
@@ -44,7 +44,7 @@ public sealed class SnapshotWriter
         var createdUtc = _timeProvider.GetUtcNow().UtcDateTime;
 
         // Disposing the session without reaching Commit leaves the snapshot uncommitted, which is
-        // how any exception or cancellation below avoids producing a Ready snapshot.
+        // how any exception or cancellation below avoids producing a Committed snapshot.
         using var writeSession = _store.BeginSnapshot(snapshotId);
 
         var items = new List<ManifestItem>();

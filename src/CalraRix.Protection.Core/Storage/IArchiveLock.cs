@@ -5,8 +5,8 @@ using System;
 /// <summary>
 /// A lease over a store's mutable state, acquired around commit-mutating sequences and released
 /// when the sequence completes. The default <see cref="NoOpArchiveLock"/> is a no-op for the
-/// package-per-source ProtectionStore (which never mutates concurrently and relies on single-
-/// writer tool discipline); a multi-process store (e.g., ProjectStore) may inject a real lock
+/// single-writer caller (which never mutates concurrently and relies on single-
+/// writer tool discipline); a multi-process store (e.g., LocalSnapshotStore) may inject a real lock
 /// so two concurrent committers can't interleave inside the commit lifecycle.
 /// </summary>
 public interface IArchiveLock
@@ -33,7 +33,7 @@ public interface IArchiveLock
 /// <summary>A <see cref="IArchiveLock"/> whose <see cref="Acquire"/> is a no-op. Default for package-per-source mode.</summary>
 public sealed class NoOpArchiveLock : IArchiveLock
 {
-    /// <summary>Process-wide shared instance — the default for ProtectionStore when none is injected.</summary>
+    /// <summary>Process-wide shared instance — the default for the Guard services when none is injected.</summary>
     public static readonly NoOpArchiveLock Instance = new();
 
     /// <summary>
