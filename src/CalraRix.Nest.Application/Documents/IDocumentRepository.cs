@@ -30,7 +30,7 @@ public interface IDocumentRepository
 
     // Producer-side single-query join. Returns recent
     // documents joined with their best text source per row,
-    // preferring OCR text when OcrStatus == Succeeded. MauiFacade
+    // preferring OCR text when OcrStatus == Succeeded. The caller
     // doesn't have to run N follow-up async queries against
     // document_content + ocr_result.
     Task<IReadOnlyList<DocumentWithPreview>> ListRecentWithPreviewsAsync(int limit, int previewChars, bool needsReviewOnly = false, IReadOnlyCollection<FileKind>? kinds = null, DocumentCategory? category = null, DocumentSortField sort = DocumentSortField.DateImported, bool descending = true, int offset = 0, bool duplicatesOnly = false, GroupId? collectionId = null, CancellationToken cancellationToken = default);
@@ -110,9 +110,7 @@ public interface IDocumentRepository
     // chain after an OCR attempt; the search index is refreshed on
     // Succeeded only. No CancellationToken is forwarded into
     // the persistence awaits — OCR text is already computed, so SAVE runs to
-    // completion even if the caller has been cancelled. Scheduling honours
-    // cancellation via OcrService.RunForDocumentAsync catching OperationCanceledException
-    // from WaitAsync and converting it to OcrStatus.Cancelled.
+    // completion even if the caller has been cancelled.
     Task UpdateOcrResultAsync(
         DocumentId id,
         OcrStatus status,

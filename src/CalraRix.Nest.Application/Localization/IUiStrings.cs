@@ -2,10 +2,8 @@ namespace CalraRix.Nest.Application.Localization;
 
 /// <summary>
 /// Application-scope read-only string resolver for non-UI services that need a
-/// user-actionable message but cannot pull platform resources through MAUI
-/// (notably <c>StorageHealthCoordinator</c>). The MAUI-resource-backed implementation lives in
-/// <c>CalraRix.Nest.MAUI/Localization/LocalizedUiStrings.cs</c> and reads via
-/// <c>AppStrings.ResourceManager.GetString</c>. Unknown keys return the bare key
+/// user-actionable message but cannot pull platform resources through the UI framework
+/// (notably <c>LicenseBannerPresenter</c>). Unknown keys return the bare key
 /// (no placeholder) so the offending key name surfaces in the snapshot
 /// itself rather than being hidden behind a decorated placeholder.
 ///

@@ -23,7 +23,7 @@ public interface ISearchIndex
 
     // Manual Search filters with the Group filter + paging, the duplicatesOnly
     // filter and the collectionId
-    // filter that joins Library.db.collection_membership via SQL ATTACH.
+    // filter on the collection's document_groups rows.
     Task<IReadOnlyList<SearchResult>> SearchAsync(SearchQuery query, IReadOnlyCollection<FileKind> kinds, bool needsReviewOnly, DocumentCategory? category, Documents.DocumentSortField sort, bool descending, int limit, int offset, bool duplicatesOnly = false, GroupId? collectionId = null, CancellationToken cancellationToken = default);
 
     // Count of documents matching the same WHERE clause as SearchAsync.
@@ -32,7 +32,7 @@ public interface ISearchIndex
     // Total row count in the FTS5 index, including rows the v2 index
     // contract orphan-skipped (those `st.Text IS NULL` documents
     // still belong to the index even though FindUnindexed keeps
-    // them in the ledger). MauiFacade.GetNestHealthStatusAsync
+    // them in the ledger). CheckLibraryHealthUseCase
     // uses this for the indexed count so search-trust summaries
     // stop lying about coverage on non-empty libraries.
     Task<int> CountAsync(CancellationToken cancellationToken = default);
